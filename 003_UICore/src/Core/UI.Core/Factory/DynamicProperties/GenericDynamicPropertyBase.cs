@@ -1,0 +1,11 @@
+using Jalterex.WPF.Base;
+
+namespace UI.Core.Factory.DynamicProperties
+{
+    public abstract class GenericDynamicPropertyBase<T> : DynamicPropertyBase<T>
+    {
+        protected GenericDynamicPropertyBase()
+        {
+        }
+    }
+}

@@ -1,0 +1,15 @@
+namespace UI.Core.Factory.DynamicProperties
+{
+    public class Int16DynamicProperty : NumericDynamicPropertyBase<short>
+    {
+        public Int16DynamicProperty(dynamic value, dynamic increament, dynamic minValue, dynamic maxValue)
+            : base(value, increament, minValue, maxValue)
+        {
+        }
+
+        public Int16DynamicProperty(short value, short increament = 1, short minValue = short.MinValue, short maxValue = short.MaxValue)
+            : base(value, increament, minValue, maxValue)
+        {
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace UI.Core.Factory.DynamicProperties
+{
+    public class Int64DynamicProperty: NumericDynamicPropertyBase<Int64>
+    {
+        public Int64DynamicProperty(dynamic value, dynamic increament, dynamic minValue, dynamic maxValue)
+            : base(value, increament, minValue, maxValue)
+        {
+        }
+
+        public Int64DynamicProperty(Int64 value, Int64 increament = 1, Int64 minValue = Int64.MinValue, Int64 maxValue = Int64.MaxValue)
+            : base(value, increament, minValue, maxValue)
+        {
+        }
+    }
+}

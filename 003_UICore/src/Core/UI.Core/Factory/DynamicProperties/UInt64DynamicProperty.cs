@@ -1,0 +1,17 @@
+using System;
+
+namespace UI.Core.Factory.DynamicProperties
+{
+    public class UInt64DynamicProperty : NumericDynamicPropertyBase<UInt64>
+    {
+        public UInt64DynamicProperty(dynamic value, dynamic increament, dynamic minValue, dynamic maxValue)
+            : base(value, increament, minValue, maxValue)
+        {
+        }
+
+        public UInt64DynamicProperty(UInt64 value, UInt64 increament = 1, UInt64 minValue = UInt64.MinValue, UInt64 maxValue = UInt64.MaxValue)
+            : base(value, increament, minValue, maxValue)
+        {
+        }
+    }
+}
