@@ -1,0 +1,6 @@
+namespace Jalterex.Functional
+{
+    public struct Empty
+    {
+    }
+}
