@@ -48,7 +48,7 @@ namespace Jalterex.FirmwareUpdater
         {
             async Task<bool> Action(IPort x)
             {
-                var operation = new EnterBootModeOperation(EnterBootModeOperation.Password.Default);
+                var operation = new EnterBootModeOperation(3);
                 var result = await x.ExecuteAsync(operation, timeout, cancellationToken).ConfigureAwait(false);
                 return result == EnterBootModeOperation.Result.Ok;
             }

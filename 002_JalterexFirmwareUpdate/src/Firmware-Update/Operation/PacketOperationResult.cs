@@ -1,0 +1,7 @@
+namespace Jalterex.FirmwareUpdater;
+
+internal enum PacketOperationResult
+{
+    Ack,
+    AckWithC,
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Jalterex.FirmwareUpdater
+{
+    public sealed class FlashOperationFailedException : Exception
+    {
+        public FlashOperationFailedException() : base("The firmware could not be flashed.") { }
+    }
+}

@@ -1,0 +1,17 @@
+namespace Jalterex.FirmwareUpdater.Events
+{
+    public enum FlashOperationState
+    {
+        Started,
+        OpenPort,
+        CreatePackets,
+        EnterBootMode,
+        Header,
+        Transmit,
+        EndOfTransmission,
+        LastPacket,
+        ClosePort,
+        WaitForRestart,
+        Finished,
+    }
+}
