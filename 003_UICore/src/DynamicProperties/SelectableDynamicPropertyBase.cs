@@ -1,4 +1,3 @@
-using UI.Core.Localization;
 using Jalterex.WPF.Base;
 using Jalterex.Wpf.Localization;
 

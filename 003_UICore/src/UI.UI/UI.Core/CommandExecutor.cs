@@ -152,7 +152,7 @@ namespace UI.Core
             CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.ListExistingCertificateFiles(cancellationToken))
+                .OnSuccess(x => x.GetCertificatesInDevice(cancellationToken))
                 .ConfigureAwait(false);
         }
 
@@ -231,7 +231,7 @@ namespace UI.Core
             CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.StoreConfiguration(trackItems, LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.WriteStoreConfigurationAsync(trackItems, LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
@@ -334,7 +334,7 @@ namespace UI.Core
                     return result;
                 }
 
-                var port = PortFactory.Default.Create(address, DeviceType.Fmb);
+                var port = PortFactory.Default.Create(address, DeviceType.FMB);
 
                 Jalterex.FirmwareUpdater.Device device;
 
@@ -362,28 +362,28 @@ namespace UI.Core
                 {
                     switch (error.Error)
                     {
-                        case ValidateVersionError.Cancelled:
+                        case ValidateVersionError.Timeout:
                             result = FirmwareUpdateResult.Cancelled();
                             return result;
-                        case ValidateVersionError.InvalidIMEI:
+                        case ValidateVersionError.NotAllowedImei:
                             result = FirmwareUpdateResult.InvalidImei();
                             return result;
-                        case ValidateVersionError.FirmwareNotMatch:
+                        case ValidateVersionError.NotAllowedVersion:
                             result = FirmwareUpdateResult.FwNotMatch();
                             return result;
-                        case ValidateVersionError.FwUpdateMustBeExtended:
+                        case ValidateVersionError.NotCompatible:
                             result = FirmwareUpdateResult.FwUpdateMustBeExtended();
                             return result;
-                        case ValidateVersionError.NotAcceptedVersion:
+                        case ValidateVersionError.WrongVersion:
                             result = FirmwareUpdateResult.NotAcceptedVersion();
                             return result;
-                        case ValidateVersionError.NotAcceptedDeviceId:
+                        case ValidateVersionError.WrongDeviceId:
                             result = FirmwareUpdateResult.NotAcceptedDeviceId();
                             return result;
-                        case ValidateVersionError.NotAcceptedSpecId:
+                        case ValidateVersionError.WrongSpecId:
                             result = FirmwareUpdateResult.NotAcceptedSpecId();
                             return result;
-                        case ValidateVersionError.NotAcceptedUnknown:
+                        case ValidateVersionError.Error:
                             result = FirmwareUpdateResult.NotAcceptedUnknown();
                             return result;
                         default:
@@ -397,17 +397,17 @@ namespace UI.Core
                 {
                     switch (e.State)
                     {
-                        case FlashOperationState.TransmissionEnded when e is FlashOperationCompletedEventArgs:
+                        case FlashOperationState.EnterBootMode when e is FlashOperationCompletedEventArgs:
                             Messenger.Instance.Send(
                                 new FirmwareUpdatedEventArgs(address, FirmwareUpdateState.UartMode));
                             break;
 
-                        case FlashOperationState.TransmissionBegan when e is FlashOperationStartEventArgs:
+                        case FlashOperationState.Header when e is FlashOperationStartEventArgs:
                             Messenger.Instance.Send(
                                 new FirmwareUpdatedEventArgs(address, FirmwareUpdateState.TransmittionStart));
                             break;
 
-                        case FlashOperationState.TransmissionInProgress when e is FlashOperationProgressEventArgs args:
+                        case FlashOperationState.Transmit when e is FlashOperationProgressEventArgs args:
                             Messenger.Instance.Send(
                                 new FirmwareUpdatedEventArgs(
                                     address,
@@ -415,17 +415,17 @@ namespace UI.Core
                                     100 * args.Index / args.Count));
                             break;
 
-                        case FlashOperationState.WritingCompleted when e is FlashOperationCompletedEventArgs:
+                        case FlashOperationState.LastPacket when e is FlashOperationCompletedEventArgs:
                             Messenger.Instance.Send(
                                 new FirmwareUpdatedEventArgs(address, FirmwareUpdateState.TransmittionEnd));
                             break;
 
-                        case FlashOperationState.Finished when e is FlashOperationStartEventArgs:
+                        case FlashOperationState.WaitForRestart when e is FlashOperationStartEventArgs:
                             Messenger.Instance.Send(
                                 new FirmwareUpdatedEventArgs(address, FirmwareUpdateState.Rebooting));
                             break;
 
-                        case FlashOperationState.Finished when e is FlashOperationCompletedEventArgs:
+                        case FlashOperationState.WaitForRestart when e is FlashOperationCompletedEventArgs:
                             Messenger.Instance.Send(
                                 new FirmwareUpdatedEventArgs(address, FirmwareUpdateState.Reconnected));
                             break;
@@ -488,7 +488,7 @@ namespace UI.Core
         public async Task<Result> OnRebootAsyncCommand(CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.Reboot(cancellationToken))
+                .OnSuccess(x => x.RebootDevice(cancellationToken))
                 .ConfigureAwait(false);
         }
 
@@ -496,26 +496,26 @@ namespace UI.Core
         {
             switch (args.State)
             {
-                case TransmissionState.Initializing:
+                case TransmissionState.Open:
                     ReadRecords?.Invoke(this, new ReadRecordsEventArgs(ReadRecordsState.Initializing));
                     break;
 
-                case TransmissionState.TotalRecordsCount:
+                case TransmissionState.Transmit:
                     ReadRecords?.Invoke(this,
                         new ReadRecordsEventArgs(ReadRecordsState.TotalRecordsCount, args.Progress));
                     break;
 
-                case TransmissionState.CorruptedRecordsCount:
+                case TransmissionState.Download:
                     ReadRecords?.Invoke(this,
                         new ReadRecordsEventArgs(ReadRecordsState.CorruptedRecordsCount, args.Progress));
                     break;
 
-                case TransmissionState.ValidRecordsCount:
+                case TransmissionState.Receive:
                     ReadRecords?.Invoke(this,
                         new ReadRecordsEventArgs(ReadRecordsState.ValidRecordsCount, args.Progress));
                     break;
 
-                case TransmissionState.TransmittionEnd:
+                case TransmissionState.Close:
                     ReadRecords?.Invoke(this, new ReadRecordsEventArgs(ReadRecordsState.TransmittionEnd));
                     break;
             }
@@ -644,70 +644,70 @@ namespace UI.Core
         public async Task<Result<BluetoothControlInfo>> StartScan(CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.StartScan(LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.StartScanAsync(LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
         public async Task<Result<BluetoothControlInfo>> StopScan(CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.StopScan(LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.StopScanAsync(LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
         public async Task<Result<BluetoothControlInfo>> GetScanState(CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.GetScanState(LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.GetScanStateAsync(LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
         public async Task<Result<BluetoothControlInfo>> GetDiscoveredList(CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.GetDiscoveredList(LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.GetDiscoveredDevices(LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
         public async Task<Result<BluetoothControlInfo>> GetPairedList(CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.GetPairedList(LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.GetPairedDevicesAsync(LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
         public async Task<Result<BluetoothControlInfo>> StartPairing(string address, CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.StartPairing(address, LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.StartPairingAsync(address, LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
         public async Task<Result<BluetoothControlInfo>> GetPairingStatus(CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.GetPairingStatus(LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.GetPairingStatusAsync(LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
         public async Task<Result<BluetoothControlInfo>> EnterPin(string pin, CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.EnterPin(pin, LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.EnterPinAsync(pin, LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
         public async Task<Result<BluetoothControlInfo>> ClearAllPairedList(CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.ClearAllPairedList(LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.ClearPairedDevicesAsync(LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
         public async Task<Result<BluetoothControlInfo>> ClearPairedByAddress(string address, CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.ClearPairedByAddress(address, LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.ClearPairedDeviceByAddressAsync(address, LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
@@ -721,14 +721,14 @@ namespace UI.Core
         public async Task<Result<List<ResponseValue>>> GetBleServices(byte[] address, CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.GetBleServices(address, LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.ReadBleServicesAsync(address, LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 
         public async Task<Result<StringBuilder>> CaptureLog(TimeSpan captureTime, CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.CaptureLog(captureTime, LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.CaptureLogAsync(LinkCancellationToken(cancellationToken).Token, captureTime))
                 .ConfigureAwait(false);
         }
 
@@ -744,7 +744,7 @@ namespace UI.Core
             try
             {
                 var dumpList = await ConnectionManager(true)
-                    .OnSuccess(x => x.GetDumpFilesStructure(LinkCancellationToken(cancellationToken).Token))
+                    .OnSuccess(x => x.GetCaptureDump(LinkCancellationToken(cancellationToken).Token))
                     .ConfigureAwait(false);
 
                 if (dumpList.IsFailure)
@@ -762,7 +762,7 @@ namespace UI.Core
 
                     Messenger.Instance.Send(new DownloadFileEventArgs(nameCount + 1, dumpList.Value.FileNames.Count));
                     var downloadResult = await ConnectionManager(true)
-                        .OnSuccess(x => x.DownloadFileFromPath(path, LinkCancellationToken(cancellationToken).Token, false))
+                        .OnSuccess(x => x.ReadDownloadDataChunks(path, LinkCancellationToken(cancellationToken).Token, false))
                         .ConfigureAwait(false);
 
                     if (downloadResult.IsFailure)
@@ -780,7 +780,7 @@ namespace UI.Core
                     FileStore.Instance.Save(localPath, item.FileBytes);
 
                     await ConnectionManager(true)
-                        .OnSuccess(x => x.SendDownloadCompletedAck(true, LinkCancellationToken(cancellationToken).Token))
+                        .OnSuccess(x => x.DownloadFileControl(true, LinkCancellationToken(cancellationToken).Token))
                         .ConfigureAwait(false);
 
                     nameCount++;
@@ -797,7 +797,7 @@ namespace UI.Core
         public async Task<Result> StartCaptureAcc(int accCaptureTime, CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.StartCaptureAcc(accCaptureTime, LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.StartAccAsync(LinkCancellationToken(cancellationToken).Token, accCaptureTime))
                 .ConfigureAwait(false);
         }
 
@@ -813,7 +813,7 @@ namespace UI.Core
             CancellationToken cancellationToken)
         {
             var accData = await ConnectionManager(true)
-                .OnSuccess(x => x.UploadAccData(_currentDevice.Imei, logDir, LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.GetAccReportAsync(LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
 
             if (accData.IsFailure)
@@ -878,7 +878,7 @@ namespace UI.Core
                 Log.Info($"Notifying device that certificate file will be uploaded. File: '{path}'");
 
                 var notificationResult = await ConnectionManager(true)
-                    .OnSuccess(x => x.NotifyDeviceWithUploading(path, cancellationToken))
+                    .OnSuccess(x => x.GetFileUploadInfo(path, cancellationToken))
                     .ConfigureAwait(false);
 
                 if (notificationResult.IsFailure)
@@ -887,7 +887,7 @@ namespace UI.Core
                 Log.Info($"Uploading certificate file '{path}'");
 
                 var handlingResult = await ConnectionManager(true)
-                    .OnSuccess(x => x.HandleFileDataSending(File.ReadAllBytes(path), notificationResult.Value, cancellationToken))
+                    .OnSuccess(x => x.UploadWithProgress(File.ReadAllBytes(path), notificationResult.Value, cancellationToken))
                     .ConfigureAwait(false);
 
                 if (handlingResult.IsFailure)
@@ -923,7 +923,7 @@ namespace UI.Core
                     Messenger.Instance.Send(new DownloadFileEventArgs(progress, certificateFilesPaths.Count));
 
                     var downloadResult = await ConnectionManager(true)
-                        .OnSuccess(x => x.DownloadFileFromPath(certFilePath, cancellationToken, false))
+                        .OnSuccess(x => x.ReadDownloadDataChunks(certFilePath, cancellationToken, false))
                         .ConfigureAwait(false);
 
                     if (downloadResult.IsFailure)
@@ -937,7 +937,7 @@ namespace UI.Core
                     FileStore.Instance.Save(Path.Combine(fileSavePath, Path.GetFileName(certFilePath)), item.FileBytes);
 
                     await ConnectionManager(true)
-                        .OnSuccess(x => x.SendDownloadCompletedAck(true, cancellationToken))
+                        .OnSuccess(x => x.DownloadFileControl(true, cancellationToken))
                         .ConfigureAwait(false);
 
                     Log.Info($"Certificate file '{certFilePath}' was successfully downloaded.");
@@ -973,7 +973,7 @@ namespace UI.Core
                     Messenger.Instance.Send(new DeleteFileEventArgs(path));
 
                     var deleteFileResult = await ConnectionManager(true)
-                        .OnSuccess(x => x.DeleteFilesFromDevice(path, cancellationToken))
+                        .OnSuccess(x => x.DeleteRemoveFile(path, cancellationToken))
                         .ConfigureAwait(false);
 
                     if (deleteFileResult.IsFailure)

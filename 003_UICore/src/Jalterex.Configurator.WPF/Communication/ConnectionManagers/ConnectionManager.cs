@@ -8,25 +8,14 @@ using Microsoft.Runtime.CompilerServices;
 using log4net;
 using SerialPortWrapper;
 using Jalterex.Functional;
-using Jalterex.WPF.Base.Mvvm;
-using UI.Core.Assemblies;
 using UI.Core.Communication.Commands;
-using UI.Core.Communication.Commands.FileManagement;
 using UI.Core.Communication.Commands.StoreConfiguration;
-using UI.Core.Communication.Exceptions;
-using UI.Core.Communication.Extensions;
 using UI.Core.Communication.Interfaces;
 using UI.Core.Communication.Models.FileManagement;
 using UI.Core.Communication.Responses;
 using UI.Core.Communication.Responses.AdvancedResponses;
-using UI.Core.Communication.Responses.AdvancedResponses.Extensions;
 using UI.Core.Communication.Responses.AdvancedResponses.Parsers;
-using UI.Core.Communication.Responses.AdvancedResponses.States;
 using UI.Core.Helpers.Enums;
-using UI.Core.Models.Ble;
-using UI.Core.Models.CommonSettings.Connection;
-using UI.Core.Models.CommonSettings.TestType;
-using UI.Core.ViewModels.Modals;
 
 namespace UI.Core.Communication.ConnectionManagers
 {

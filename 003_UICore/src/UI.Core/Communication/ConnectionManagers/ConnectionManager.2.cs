@@ -41,27 +41,6 @@ namespace UI.Core.Communication.ConnectionManagers {
             return new LinkGuard(_semaphore, Link);
         }
 
-        public async Task<Result> Connect(string target, CancellationToken cancellationToken = default) {
-            await _semaphore.WaitAsync().ConfigureAwait(false);
-            try {
-                Result result = await Link.OpenAsync(target, cancellationToken).ConfigureAwait(false);
-                if (result.IsFailure) {
-                    Link.Close();
-                    Log.Error(result.Error);
-                    return result;
-                }
-                result = await InternalConnect(cancellationToken).ConfigureAwait(false);
-                if (result.IsFailure) {
-                    Log.Error(result.Error);
-                    return result;
-                }
-                return Result.Ok();
-            }
-            finally {
-                _semaphore.Release();
-            }
-        }
-
         public async Task<Result> Disconnect(CancellationToken cancellationToken = default) {
             await _semaphore.WaitAsync().ConfigureAwait(false);
             try {

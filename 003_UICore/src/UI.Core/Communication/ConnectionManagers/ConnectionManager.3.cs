@@ -6,12 +6,8 @@ using System.Threading.Tasks;
 using SerialPortWrapper;
 using Jalterex.Functional;
 using UI.Core.Communication.Commands;
-using UI.Core.Communication.Commands.DeviceConfiguration;
-using UI.Core.Communication.Commands.DevicePin;
-using UI.Core.Communication.Commands.Io;
 using UI.Core.Communication.Commands.KeywordCommands;
 using UI.Core.Communication.Commands.StoreConfiguration;
-using UI.Core.Communication.Exceptions;
 using UI.Core.Communication.Interfaces;
 using UI.Core.Conventions;
 
@@ -29,7 +25,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 foreach (var command in chunks)
                 {
                     var result = await Link.WriteAsync(command, cancellationToken)
-                       .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, (byte)'\r'), Timeout, "Timeout", cancellationToken).ToResult("Failed to get response"))
+                       .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed to get response"))
                        .OnSuccess(response => GetParameterCount(response))
                        .Ensure(paramCount => paramCount == command.ParameterCount, "SETPARAM_RESULT does not match")
                        .ConfigureAwait(false);
@@ -38,7 +34,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 }
 
                 return await Link.WriteAsync(new StoreConfigurationCommand(), cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, (byte)'\r'), Timeout, "Timeout", cancellationToken).ToResult("Failed to get response"))
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed to get response"))
                     .OnSuccess(response => GetStoreConfigurationValue(response))
                     .Ensure(value => value == 1, "Save command failed")
                     .ConfigureAwait(false);
@@ -58,7 +54,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     var command = new SimPinOperationCommand(operationCode, currentPin, newPin);
                     return await Link.WriteAsync(command, cancellationToken)
                         .OnSuccess(() => ResultTimeoutExtension
-                            .ExecuteWithTimeout(token => Link.ReadAsync(token, (byte)'\r'), Timeout, "Timeout", cancellationToken).ToResult("Failed set simpin"))
+                            .ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed set simpin"))
                         .OnSuccess(response => GetSimOperationInfo(response))
                         .ToResult("Failed to get response")
                         .ConfigureAwait(false);     
@@ -78,7 +74,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 var command = new SetKeywordCommand(keyword, keywordRepeat);
                 return await Link.WriteAsync(command, cancellationToken)
                     .OnSuccess(() => ResultTimeoutExtension
-                        .ExecuteWithTimeout(token => Link.ReadAsync(token, (byte)'\r'), Timeout, "Timeout", cancellationToken).ToResult("Failed to set keyword"))
+                        .ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed to set keyword"))
                     .OnSuccess(response => GetKeywordInfo(response))
                     .ToResult("Failed to get response")
                     .ConfigureAwait(false);
@@ -96,7 +92,7 @@ namespace UI.Core.Communication.ConnectionManagers
             {
                 var command = new EnterKeywordCommand(keyword);
                 return await Link.WriteAsync(command, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, (byte)'\r'), Timeout, "Timeout", cancellationToken).ToResult("Failed enter keyword"))
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed enter keyword"))
                     .OnSuccess(response => GetKeywordInfo(response))
                     .ToResult("Failed to get response")
                     .ConfigureAwait(false);

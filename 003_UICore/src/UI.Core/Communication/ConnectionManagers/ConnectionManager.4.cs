@@ -5,7 +5,6 @@ using Jalterex.Functional;
 using UI.Core.Communication.Commands;
 using UI.Core.Communication.Commands.BluetoothControlCommands;
 using UI.Core.Communication.Interfaces;
-using UI.Core.Devices;
 using SerialPortWrapper;
 
 namespace UI.Core.Communication.ConnectionManagers {

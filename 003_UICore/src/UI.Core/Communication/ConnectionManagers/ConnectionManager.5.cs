@@ -39,7 +39,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     {
                         var tempReadResult = await ResultTimeoutExtension
                             .ExecuteWithTimeout<Response>(
-                                ct => Link.ReadAsync(ct, AsciiCharacter.CarriageReturn),
+                                ct => Link.ReadAsync(ct, new[] { AsciiCharacter.CarriageReturn }),
                                 Timeout,
                                 "Timeout",
                                 cts.Token)

@@ -15,7 +15,6 @@ using UI.Core.Communication.Commands.SIMCommands;
 using UI.Core.Communication.Interfaces;
 using UI.Core.Communication.Responses;
 using UI.Core.Communication.Responses.AdvancedResponses;
-using UI.Core.Communication.Responses.KeywordResponses;
 using UI.Core.Conventions;
 using UI.Core.Helpers;
 using UI.Core.Helpers.Enums;
@@ -48,12 +47,12 @@ namespace UI.Core.Communication.ConnectionManagers
 
         private async Task<Result> InternalConnect(CancellationToken cancellationToken)
         {
-            if (Link.IsConnected)
+            if (Link.Connected)
             {
                 return Result.Success();
             }
 
-            Result result = await Link.ConnectAsync(cancellationToken);
+            Result result = await Link.OpenAsync(Link.Address, cancellationToken);
 
             if (result.IsFailure)
             {
@@ -62,7 +61,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
             try 
             {
-                Log.InfoFormat("Trying to connect to {0}", Link.PortName);
+                Log.InfoFormat("Trying to connect to {0}", Link.Address);
                 const byte retryCount = 3;
 
                 for (byte i = 0; i < retryCount; i++)
@@ -86,14 +85,14 @@ namespace UI.Core.Communication.ConnectionManagers
             }
             catch (OperationCanceledException)
             {
-                await Link.DisconnectAsync(cancellationToken);
+                Link.Close();
                 return Result.Failure($"Async operation {nameof(InternalConnect)} cancelled");
             }
         }
 
         public async Task<Result<DeviceInfo>> GetDeviceInfo(CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -127,7 +126,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         private async Task<Result<DeviceInfo>> GetDeviceInfoFromPortInternal(string target, CancellationToken cancellationToken)
         {
-            if (Link.IsConnected && Link.PortName == target)
+            if (Link.Connected && Link.Address == target)
             {
                 return await GetDeviceInfoInternal(cancellationToken);
             }
@@ -141,14 +140,14 @@ namespace UI.Core.Communication.ConnectionManagers
         {
             using (await LockAsync(cancellationToken))
             {
-                if (Link.IsConnected)
+                if (Link.Connected)
                 {
-                    if (target == null || Link.PortName == target)
+                    if (target == null || Link.Address == target)
                     {
                         return Result.Success();
                     }
 
-                    await Link.DisconnectAsync(cancellationToken);
+                    Link.Close();
                 }
 
                 string targetLog = "best port available";
@@ -163,7 +162,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 try
                 {
                     Log.InfoFormat("Trying to connect to {0}", targetLog);
-                    result = await Link.ConnectAsync(cancellationToken, target).ExecuteWithTimeout(Timeout, "Link connect timed out", cancellationToken);
+                    result = await Link.OpenAsync(target, cancellationToken).ExecuteWithTimeout(Timeout, "Link connect timed out", cancellationToken);
                 }
                 catch (OperationCanceledException)
                 {
@@ -190,7 +189,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
                         if (i == retryCount - 1)
                         {
-                            await Link.DisconnectAsync(cancellationToken);
+                            Link.Close();
                             return Result.Failure(deviceInfo.Error);
                         }
 
@@ -201,7 +200,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 }
                 catch (OperationCanceledException)
                 {
-                    await Link.DisconnectAsync(cancellationToken);
+                    Link.Close();
                     return Result.Failure($"Async operation {nameof(Connect)} cancelled");
                 }
             }
@@ -211,13 +210,13 @@ namespace UI.Core.Communication.ConnectionManagers
         {
             using (await LockAsync(cancellationToken))
             {
-                return await Link.DisconnectAsync(cancellationToken);
+                Link.Close(); return Result.Success();
             }
         }
 
         public async Task<Result<List<ResponseValue>>> ReadConfiguration(CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -308,7 +307,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         public async Task<Result> StoreConfiguration(Dictionary<int, object> propertyEntries, CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -338,7 +337,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         public async Task<Result<SimOperationInfo>> SimPinOperation(string port, SimPinOperationCode operationCode, string currentPin, string newPin, CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -361,7 +360,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         public async Task<Result<KeywordInfo>> SetKeyword(string keyword, string keywordRepeat, CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -396,7 +395,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         public async Task<Result<KeywordInfo>> EnterKeyword(string keyword, CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -426,7 +425,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         public async Task<Result<KeywordInfo>> GetKeywordStatus(CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -453,11 +452,11 @@ namespace UI.Core.Communication.ConnectionManagers
                         Log.Logger.Repository.Threshold = Level.Off;
                     }
 
-                    if (!Link.IsConnected)
+                    if (!Link.Connected)
                     {
                         if (target == null)
                         {
-                            Result<DeviceInfo> deviceInfo = Link.TryGetDeviceInfoFromLink().Result;
+                            Result<DeviceInfo> deviceInfo = Link.TryGetDeviceInfoFromLink(Link.Address, Timeout, cancellationToken).Result;
 
                             if (deviceInfo.IsSuccess && deviceInfo.Value != null)
                             {
@@ -465,7 +464,7 @@ namespace UI.Core.Communication.ConnectionManagers
                             }
                         }
 
-                        Result connectResult = await Link.ConnectAsync(cancellationToken, target);
+                        Result connectResult = await Link.OpenAsync(target, cancellationToken);
 
                         if (connectResult.IsFailure)
                         {
@@ -492,7 +491,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         public async Task<Result<KeywordInfo>> RemoveKeyword(CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -520,7 +519,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         public async Task<Result<KeywordInfo>> ChangeKeyword(string oldKeyword, string newKeyword, CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -549,7 +548,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         public async Task<Result<string>> GetUnlockCode(string target, CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -578,7 +577,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         public async Task<Result<KeywordInfo>> UnlockDevice(string code, CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -605,27 +604,9 @@ namespace UI.Core.Communication.ConnectionManagers
             return GetKeywordInfo(readUnlockResult.Value);
         }
 
-        public async Task<Result> ResetToDefault(CancellationToken cancellationToken)
-        {
-            if (!Link.IsConnected)
-            {
-                Result connectResult = await InternalConnect(cancellationToken);
-
-                if (connectResult.IsFailure)
-                {
-                    return Result.Failure(connectResult.Error);
-                }
-            }
-
-            using (await LockAsync(cancellationToken))
-            {
-                return await Link.WriteAsync(new ResetConfigCommand(), cancellationToken);
-            }
-        }
-
         public async Task<Result> ReadRecords(string imei, FileInfo fileInfo, CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -662,7 +643,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         private async Task<Result<List<ResponseValue>>> GetDeviceStatus(AdvancedCommand.CommandId commandId, CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -685,7 +666,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         public async Task<Result<byte[]>> GetSenorsIds(SensorType sensorType, CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 
@@ -808,7 +789,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
             Log.Debug("Start write command communication cycle");
 
-            Result<Empty> writeResult = await Link.WriteAsync(proto2.Value.Command, proto2.Value.CommandRequestId, cancellationToken).Snd(default(Empty));
+            Result<Empty> writeResult = await Link.WriteAsync(proto2.Value, cancellationToken).Snd(default(Empty));
 
             if (writeResult.IsFailure)
             {
@@ -822,7 +803,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
         private async Task<Result> ExecuteAdvancedCommand(AdvancedCommand.CommandId commandId, CancellationToken cancellationToken)
         {
-            if (!Link.IsConnected)
+            if (!Link.Connected)
             {
                 Result connectResult = await InternalConnect(cancellationToken);
 

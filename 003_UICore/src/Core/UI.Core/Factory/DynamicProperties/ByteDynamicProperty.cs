@@ -3,7 +3,7 @@ namespace UI.Core.Factory.DynamicProperties
     public class ByteDynamicProperty : NumericDynamicPropertyBase<byte>
     {
         public ByteDynamicProperty(dynamic value, dynamic increament, dynamic minValue, dynamic maxValue)
-            : base(value, increament, minValue, maxValue)
+            : base((byte)value, (byte)increament, (byte)minValue, (byte)maxValue)
         {
         }
 

@@ -3,7 +3,7 @@ namespace UI.Core.Factory.DynamicProperties
     public class FloatDynamicProperty : NumericDynamicPropertyBase<float>
     {
         public FloatDynamicProperty(dynamic value, dynamic increament, dynamic minValue, dynamic maxValue)
-            : base(value, increament, minValue, maxValue)
+            : base((float)value, (float)increament, (float)minValue, (float)maxValue)
         {
         }
 

@@ -3,7 +3,7 @@ namespace UI.Core.Factory.DynamicProperties
     public class Int16DynamicProperty : NumericDynamicPropertyBase<short>
     {
         public Int16DynamicProperty(dynamic value, dynamic increament, dynamic minValue, dynamic maxValue)
-            : base(value, increament, minValue, maxValue)
+            : base((short)value, (short)increament, (short)minValue, (short)maxValue)
         {
         }
 

@@ -5,7 +5,7 @@ namespace UI.Core.Factory.DynamicProperties
     public class Int64DynamicProperty: NumericDynamicPropertyBase<Int64>
     {
         public Int64DynamicProperty(dynamic value, dynamic increament, dynamic minValue, dynamic maxValue)
-            : base(value, increament, minValue, maxValue)
+            : base((Int64)value, (Int64)increament, (Int64)minValue, (Int64)maxValue)
         {
         }
 

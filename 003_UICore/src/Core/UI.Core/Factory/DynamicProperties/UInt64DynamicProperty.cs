@@ -5,7 +5,7 @@ namespace UI.Core.Factory.DynamicProperties
     public class UInt64DynamicProperty : NumericDynamicPropertyBase<UInt64>
     {
         public UInt64DynamicProperty(dynamic value, dynamic increament, dynamic minValue, dynamic maxValue)
-            : base(value, increament, minValue, maxValue)
+            : base((UInt64)value, (UInt64)increament, (UInt64)minValue, (UInt64)maxValue)
         {
         }
 

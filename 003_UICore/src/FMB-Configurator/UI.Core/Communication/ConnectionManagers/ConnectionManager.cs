@@ -14,6 +14,7 @@ using System.IO;
 using UI.Core.Helpers.Enums;
 using UI.Core.Helpers.Writers;
 using UI.Core.EventMessenger;
+using AdvancedCommand = UI.Core.Helpers.Enums.AdvancedCommand;
 
 namespace UI.Core.Communication.ConnectionManagers
 {
@@ -48,7 +49,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
 				var reacordCountResult = await _commandFactory.CreateCommand(AdvancedCommand.CommandId.GetReacordCount)
 					.ToTaskResult("Invalid command")
-					.OnSuccess(command => AdvancedReadInternal(command, cancellationToken))
+					.OnSuccess(command => Link.WriteAsync(command, cancellationToken).OnSuccess(() => AdvancedReadInternal(command, cancellationToken)))
 					.ConfigureAwait(false);
 
 				if (reacordCountResult.IsFailure) 
@@ -57,6 +58,7 @@ namespace UI.Core.Communication.ConnectionManagers
 					return Result.Fail(reacordCountResult.Error);
 				}
 
+				totalRecordCount = reacordCountResult.Value.PayloadLength >= 4 ? EndianBitConverter.ToUInt32(reacordCountResult.Value.PayloadBytes, 0) : 0;
 				Log.DebugFormat("--> Total records available {0}", totalRecordCount);
 
 				if (totalRecordCount == 0) 
@@ -120,12 +122,12 @@ namespace UI.Core.Communication.ConnectionManagers
 						return Result.Ok();
 					}
 
-					var receivedPacketCount = fileWriter.Write(confirmRecordResult.Value.Payload);
+					var receivedPacketCount = fileWriter.Write(confirmRecordResult.Value.PayloadBytes);
 					Messenger.Instance.Send<TransmissionEventArgs>(new TransmissionEventArgs(TransmissionState.Receive, receivedPacketCount));
 
 					var confirmRecordCommandResult = await _commandFactory.CreateCommand(confirmRecordCommand)
 						.ToTaskResult("Invalid command")
-						.OnSuccess(command => AdvancedReadInternal(command, cancellationToken))
+						.OnSuccess(command => Link.WriteAsync(command, cancellationToken).OnSuccess(() => AdvancedReadInternal(command, cancellationToken)))
 						.ConfigureAwait(false);
 
 					if (confirmRecordCommandResult.IsFailure)

@@ -5,7 +5,7 @@ using Microsoft.Win32;
 using Jalterex.Functional;
 using UI.Core.Communication.Commands;
 using UI.Core.Communication.Interfaces;
-using UI.Core.Communication.PrimaryInterfaceConnections;
+using KeywordCommands = UI.Core.Communication.Commands.KeywordCommands;
 using SerialPortWrapper;
 using UI.Core.Device;
 using log4net;
@@ -60,27 +60,6 @@ namespace UI.Core.Communication.ConnectionManagers
                 var result = await Link.WriteAsync(KeywordCommands.RemoveKeywordCommand.Default, cancellationToken)
                     .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken)
                         .ToResult("Failed to get keyword status"))
-                    .OnSuccess(response => GetKeywordInfo(response))
-                    .ToResult("Failed to get response")
-                    .ConfigureAwait(false);
-
-                return result;
-            }
-            finally
-            {
-                _semaphore.Release();
-            }
-        }
-
-        public async Task<Result<KeywordInfo>> ChangeKeyword(string oldKeyword, string newKeyword, CancellationToken cancellationToken)
-        {
-            await _semaphore.WaitAsync().ConfigureAwait(false);
-
-            try
-            {
-                var result = await Link.WriteAsync(new KeywordCommands.ChangeKeywordCommand(oldKeyword, newKeyword), cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken)
-                        .ToResult("Failed to change keyword"))
                     .OnSuccess(response => GetKeywordInfo(response))
                     .ToResult("Failed to get response")
                     .ConfigureAwait(false);

@@ -14,7 +14,6 @@ using UI.Core.Communication.Events.CertificateUpload;
 using System.Linq;
 using UI.Core.Communication.Responses.AdvancedResponses;
 using UI.Core.Communication.Models.FileManagement;
-using UI.Core.Extensions;
 using UI.Core.Helpers.Enums.FileManagement;
 using UI.Core.Helpers.Enums.AdvancedCommand;
 

@@ -6,12 +6,12 @@ using Microsoft.Runtime.CompilerServices;
 using SerialPortWrapper;
 using Jalterex.Functional;
 using UI.Core.Communication.Commands.BluetoothControlCommands;
-using UI.Core.Communication.Commands.TrackerInfo;
 using UI.Core.Communication.Interfaces;
 using UI.Core.Communication.Responses.AdvancedResponses;
 using UI.Core.Communication.Responses.AdvancedResponses.Parsers;
 using UI.Core.Helpers;
 using UI.Core.Helpers.Enums;
+using AdvancedCommand = UI.Core.Helpers.Enums.AdvancedCommand;
 
 namespace UI.Core.Communication.ConnectionManagers
 {

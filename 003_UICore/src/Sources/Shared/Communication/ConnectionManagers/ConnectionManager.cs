@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using SerialPortWrapper;
 using Jalterex.Functional;
 using UI.Core.Communication.Commands.BluetoothControlCommands;
-using UI.Core.Communication.Data;
 using UI.Core.Communication.Interfaces;
 
 namespace UI.Core.Communication.ConnectionManagers

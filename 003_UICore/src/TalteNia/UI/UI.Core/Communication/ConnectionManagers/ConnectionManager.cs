@@ -6,10 +6,9 @@ using Jalterex.Functional;
 
 using UI.Core.Communication.Commands.AdvancedCommands;
 using UI.Core.Communication.Interfaces;
-using UI.Core.Communication.Interfaces.CommandFactories;
 using UI.Core.Communication.Responses.AdvancedResponses;
-using UI.Core.Communication.Responses.Parsers.AdvancedParsers;
 using UI.Core.Helpers.Enums;
+using AdvancedCommand = UI.Core.Helpers.Enums.AdvancedCommand;
 
 
 namespace UI.Core.Communication.ConnectionManagers
@@ -35,7 +34,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     .ConfigureAwait(false);
 
                 return inSensorResult.IsSuccess
-                    ? Result.Ok(inSensorResult.Value.Payload)
+                    ? Result.Ok(inSensorResult.Value.PayloadBytes)
                     : Result.Fail<byte[]>(inSensorResult.Error);
             }
             finally

@@ -8,14 +8,9 @@ using Microsoft.Runtime.CompilerServices;
 using SerialPortWrapper;
 using Jalterex.Functional;
 using UI.Core.Communication.Commands.AdvancedCommands;
-using UI.Core.Communication.Commands.Base;
-using UI.Core.Communication.ContinousCom;
 using UI.Core.Communication.Events;
-using UI.Core.Communication.Events.Connection;
 using UI.Core.Communication.Events.FileDownload;
-using UI.Core.Communication.Events.SignalQuality;
 using UI.Core.Communication.Interfaces;
-using UI.Core.Communication.Models.Deserialize;
 using UI.Core.Communication.Models.FileManagement;
 using UI.Core.Communication.Responses;
 using UI.Core.Communication.Responses.AdvancedResponses;
@@ -23,7 +18,7 @@ using UI.Core.Communication.Responses.AdvancedResponses.Parsers;
 using UI.Core.EventMessenger;
 using UI.Core.Helpers.Enums;
 using UI.Core.Helpers.Enums.FileManagement;
-using UI.Core.Models.Deserialized;
+using AdvancedCommand = UI.Core.Helpers.Enums.AdvancedCommand;
 
 namespace UI.Core.Communication.ConnectionManagers
 {
@@ -54,7 +49,7 @@ namespace UI.Core.Communication.ConnectionManagers
             }
         }
 
-        public async Task<Result<DownloadItem>> GetDownloadItem(AdvancedCommand downloadCommand, 
+        public async Task<Result<DownloadItem>> GetDownloadItem(Commands.AdvancedCommands.AdvancedCommand downloadCommand, 
             CancellationToken cancellationToken, bool shouldReceiveAdditionalResponses)
         {
             if (!shouldReceiveAdditionalResponses)

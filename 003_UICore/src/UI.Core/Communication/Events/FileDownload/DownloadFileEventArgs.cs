@@ -1,0 +1,17 @@
+using System;
+
+namespace UI.Core.Communication.Events.FileDownload
+{
+    public sealed class DownloadFileEventArgs : EventArgs
+    {
+        public DownloadFileEventArgs(int current, int total)
+        {
+            Current = current;
+            Total = total;
+        }
+
+        public int Current { get; }
+
+        public int Total { get; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace UI.Core.Communication.Events
+{
+    public enum FirmwareUpdateState
+    {
+        Initializing,
+        UartMode,
+        TransmittionStart,
+        Transmiting,
+        TransmittionEnd,
+        Rebooting,
+        Reconnected
+    }
+}

@@ -1,0 +1,4 @@
+namespace UI.Core.Communication.Events
+{
+    public delegate void ReadRecordsEventHandler(object sender, ReadRecordsEventArgs e);
+}

@@ -1,0 +1,11 @@
+namespace UI.Core.Communication.Events
+{
+    public enum ReadRecordsState
+    {
+        Initializing,
+        TotalRecordsCount,
+        CorruptedRecordsCount,
+        ValidRecordsCount,
+        TransmittionEnd
+    }
+}

@@ -1,0 +1,9 @@
+namespace UI.Core.Communication
+{
+    public sealed class FirmwareConfiguration
+    {
+        public string FilePath { get; set; }
+
+        public string IMEI { get; set; }
+    }
+}

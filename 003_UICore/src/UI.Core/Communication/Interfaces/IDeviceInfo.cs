@@ -1,0 +1,6 @@
+namespace UI.Core.Communication.Interfaces
+{
+    public interface IDeviceInfo
+    {
+    }
+}

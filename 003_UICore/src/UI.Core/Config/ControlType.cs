@@ -1,0 +1,9 @@
+namespace UI.Core.Config
+{
+    public enum ControlType
+    {
+        TextBox,
+        ComboBox,
+        List
+    }
+}

@@ -1,0 +1,9 @@
+namespace UI.Core.Config
+{
+    using System.Xml.Serialization;
+
+    [XmlRoot]
+    public sealed class DataAcquisitionConfiguration : ViewConfigurationBase
+    {
+    }
+}

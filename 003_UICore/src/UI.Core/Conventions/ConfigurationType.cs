@@ -1,0 +1,8 @@
+namespace UI.Core.Conventions
+{
+    public enum ConfigurationType
+    {
+        Configurator,
+        ConfiguratorIob
+    }
+}

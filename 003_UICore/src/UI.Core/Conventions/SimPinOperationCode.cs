@@ -1,0 +1,11 @@
+namespace UI.Core.Conventions
+{
+    public enum SimPinOperationCode
+    {
+        EnterPin,
+        ChangePin,
+        EnablePin,
+        DisablePin,
+        EnterPuk
+    }
+}

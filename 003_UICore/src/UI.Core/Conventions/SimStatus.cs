@@ -1,0 +1,11 @@
+namespace UI.Core.Conventions
+{
+    public enum SimStatus
+    {
+        Unknown,
+        NotInserted,
+        Ready,
+        PinRequired,
+        PukRequired
+    }
+}

@@ -1,0 +1,8 @@
+namespace UI.Core.DiscoveringServices
+{
+    public enum DiscoveringState
+    {
+        Stopped,
+        Running
+    }
+}
