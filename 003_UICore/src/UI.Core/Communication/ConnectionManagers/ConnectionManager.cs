@@ -752,7 +752,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
             Log.Debug("Start Full read communication cycle");
 
-            Result<AdvancedResponse> fullReadResult = await AdvancedReadInternal(proto2.Value, cancellationToken);
+            Result<AdvancedResponse> fullReadResult = await Link.WriteAsync(proto2.Value, cancellationToken).OnSuccess(() => AdvancedReadInternal(proto2.Value, cancellationToken));
 
             if (fullReadResult.IsFailure)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using FMB.Portation;
 using Jalterex.Functional;
@@ -43,6 +44,22 @@ namespace UI.Core.Helpers.Writers
             {
                 return Result.Fail($"Can't save configuration to {filePath}: {exception.Message}");
             }
+        }
+
+        // Reads the parameters that SemiColonSeparated wrote (the header fields are not parameters).
+        public Result<ConfigurationPortation> ReadSemiColonSeparated(string filePath)
+        {
+            if (!File.Exists(filePath))
+                return Result.Fail<ConfigurationPortation>($"File {filePath} not found");
+
+            var configuration = new ConfigurationPortation();
+            foreach (var fields in File.ReadAllLines(filePath).Select(x => x.Split(new[] { ';' }, 2)).Where(x => x.Length == 2))
+            {
+                if (int.TryParse(fields[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int id))
+                    configuration.ConfigurationPortationItems.Add(new ConfigurationPortationItem { Id = id, Value = fields[1] });
+            }
+
+            return Result.Ok(configuration);
         }
     }
 }

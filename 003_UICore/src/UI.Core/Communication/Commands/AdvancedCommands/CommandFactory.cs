@@ -24,14 +24,7 @@ namespace UI.Core.Communication.Commands.AdvancedCommands
                 ? Result.Fail<AdvancedCommand>("Cancelled")
                 : CreateCommand(commandId, payloadBytes).ToResult($"Invalid command {commandId}"));
 
-        // An AMD properties request goes out as the AMD bytes themselves (their format is UI.Core.Conventions.AdvancedCommand's).
-        public ICommand NewAdvancedCommand(byte[] amdProperties) => new AmdCommand(amdProperties);
-
-        private sealed class AmdCommand : ICommand
-        {
-            public AmdCommand(byte[] bytes) => Bytes = bytes;
-
-            public byte[] Bytes { get; }
-        }
+        // An AMD properties request is an advanced command whose payload is the AMD bytes (their format is UI.Core.Conventions.AdvancedCommand's).
+        public ICommand NewAdvancedCommand(byte[] amdProperties) => new AdvancedCommand(CommandId.ReadAmdProperties, amdProperties);
     }
 }

@@ -29,6 +29,7 @@ namespace UI.Core.Helpers.Enums.AdvancedCommand
         FileManagementRequest = FileManagement,
         FileDataPacket = 0x0174,
         FileRepeat = 0x0175,
-        GetDownloadFile = 0x0176
+        GetDownloadFile = 0x0176,
+        ReadAmdProperties = 0x0181
     }
 }
