@@ -151,7 +151,7 @@ namespace Configurator
                 {
                     var list = arguments.Take(arguments.Count - parameters.Skip(i + 1).Count(IsArgument)).ToList();
                     arguments.RemoveRange(0, list.Count);
-                    return list;
+                    return p.ParameterType.IsArray ? list.ToArray() : list;
                 }
                 return Convert(Take(arguments), p.ParameterType);
             }).ToArray();

@@ -24,6 +24,14 @@ namespace DeviceSimulator
             Port = port;
             State = state ?? new DeviceState();
             AddFirmwareHandlers();
+            AddAdvancedHandlers();
+            AddStatusHandlers();
+            AddBluetoothHandlers();
+            AddFileHandlers();
+            AddCaptureHandlers();
+            AddTextHandlers();
+            AddConfigurationHandlers();
+            AddSecurityHandlers();
         }
 
         public DeviceState State { get; }

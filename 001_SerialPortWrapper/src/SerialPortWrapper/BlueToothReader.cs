@@ -27,7 +27,7 @@ namespace SerialPortWrapper
             }
         }
 
-        /// <summary>Reads up to the expected end, or without one until the device stays silent for 200 ms.</summary>
+        /// <summary>Reads up to the expected end, or without one until the device stays silent for 200 ms (1 s before its first byte).</summary>
         public async Task<Maybe<Response>> ReadAsync(BluetoothClient client, CancellationToken cancellationToken, byte[] expectedEnd)
         {
             bool untilSilence = expectedEnd == null || expectedEnd.Length == 0;
@@ -37,7 +37,7 @@ namespace SerialPortWrapper
             {
                 while (true)
                 {
-                    if (untilSilence && !await Task.Run(() => client.Client.Poll(SilenceMicroseconds, SelectMode.SelectRead), cancellationToken).ConfigureAwait(false))
+                    if (untilSilence && !await Task.Run(() => client.Client.Poll(received.Length == 0 ? 5 * SilenceMicroseconds : SilenceMicroseconds, SelectMode.SelectRead), cancellationToken).ConfigureAwait(false))
                         break;
 
                     int read = await client.GetStream().ReadAsync(buffer, 0, buffer.Length, cancellationToken).ConfigureAwait(false);

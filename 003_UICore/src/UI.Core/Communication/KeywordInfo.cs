@@ -4,7 +4,7 @@ using UI.Core.Communication.Responses;
 
 namespace UI.Core.Communication
 {
-    // Answer to the keyword commands: "<KEYWORD>:<set 0|1>,<unlocked 0|1>\r".
+    // Answer to the keyword commands: "<KEYWORD>:<set 0|1>,<unlocked 0|1>\r", or "<KEYWORD_ERROR>:<reason>\r" when the device refuses.
     public sealed class KeywordInfo
     {
         public KeywordInfo(bool keywordSet, bool unlocked)
@@ -20,7 +20,9 @@ namespace UI.Core.Communication
         public static Result<KeywordInfo> Parse(Response response)
         {
             var fields = TextResponse.Payload(response, "KEYWORD")?.Split(',');
-            return fields == null || fields.Length < 2
+            var refusal = TextResponse.Payload(response, "KEYWORD_ERROR");
+            return refusal != null ? Result.Fail<KeywordInfo>($"Device refused: {refusal}")
+                : fields == null || fields.Length < 2
                 ? Result.Fail<KeywordInfo>("Invalid keyword answer")
                 : Result.Ok(new KeywordInfo(fields[0] == "1", fields[1] == "1"));
         }

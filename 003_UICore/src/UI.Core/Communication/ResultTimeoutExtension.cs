@@ -26,8 +26,17 @@ namespace UI.Core.Communication
             {
                 cts.CancelAfter(timeout);
                 var task = function(cts.Token);
-                if (await Completes(task, timeout, cancellationToken))
-                    return await task;
+                try
+                {
+                    if (await Completes(task, timeout, cancellationToken))
+                        return await task;
+                }
+                catch (OperationCanceledException)
+                {
+                    // Cancelled while waiting: no answer, as when the time is up (CaptureLogAsync reads until its own token ends).
+                }
+
+                cts.Cancel();
                 Log.Warn(message);
                 return default(Maybe<T>);
             }

@@ -184,7 +184,7 @@ namespace UI.Core
 
             if (_currentDevice.Connected)
             {
-                await OnDisconnectInternal(LinkCancellationToken(cancellationToken).Token).ConfigureAwait(false);
+                await OnDisconnectInternal(cancellationToken).ConfigureAwait(false);
             }
 
             return await ConnectionManager(

@@ -25,10 +25,13 @@ namespace SerialPortWrapper
                 try
                 {
                     var timeoutTask = TaskEx.Delay(200, cancellationToken);
-                    var readTask = serialStream.ReadAsync(_readBuffer, count, _readBuffer.Length - count, cancellationToken);
+                    var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                    var readTask = serialStream.ReadAsync(_readBuffer, count, _readBuffer.Length - count, readCancellation.Token);
                     await (await TaskEx.WhenAny(readTask, timeoutTask).ConfigureAwait(false)).ConfigureAwait(false);
                     if (timeoutTask.IsCompleted && (expectedEnd == null || expectedEnd.Length == 0))
                     {
+                        readCancellation.Cancel();
+                        count += await readTask.ContinueWith(x => x.IsCompletedSuccessfully ? x.Result : 0).ConfigureAwait(false);
                         Log.DebugFormat("End of data not expected. Reading completed. Got {0} bytes.", count);
                         break;
                     }

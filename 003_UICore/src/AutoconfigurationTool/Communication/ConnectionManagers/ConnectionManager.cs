@@ -35,7 +35,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     .OnSuccess(() => AdvancedReadInternal(deleteCommand.Value, cancellationToken))
                     .OnSuccess(response =>
                     {
-                        new FileDeleteAckParser(response).GetValue();
+                        return new FileDeleteAckParser(response).GetValue();
                     })
                     .ConfigureAwait(false);
 

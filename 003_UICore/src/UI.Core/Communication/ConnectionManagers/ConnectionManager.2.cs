@@ -92,7 +92,6 @@ namespace UI.Core.Communication.ConnectionManagers {
                     var writeCommand = command;
                     await Link.WriteAsync(writeCommand, cancellationToken)
                         .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Failed to get response", cancellationToken).ToResult("Failed to get response"))
-                        .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed get response"))
                         .OnSuccess(result => ParseSetPropertiesResponse(writeCommand, result))
                         .ConfigureAwait(false);
                 }

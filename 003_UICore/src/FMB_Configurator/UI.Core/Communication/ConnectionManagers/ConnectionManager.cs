@@ -103,7 +103,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 if (!result.Value.Text.StartsWith("<UNLCKCODE>"))
                     return Result.Fail<string>("Invalid response");
 
-                return Result.Ok(result.Value.Text.Replace("<UNLCKCODE>:", string.Empty));
+                return Result.Ok(result.Value.Text.Replace("<UNLCKCODE>:", string.Empty).TrimEnd('\r'));
             }
             finally
             {
