@@ -63,13 +63,14 @@ namespace Configurator.Tests.Jobs
 
             Assert.Equal(Sim.State.SensorIds[(int)SensorType.Lls], (await cm.RequestFuelSensorIdListAsync(SensorType.Lls, None)).Value);
             Assert.Equal(new byte[] { 1, 5, 0x01, 0x2C }, (await cm.RequestSensorConfigurationAsync(CommandId.RequestSensorConfiguration, new byte[] { 1 }, None)).Value.PayloadBytes);
-            Ok(await cm.SetSensorConfigurationAsync(CommandId.SetSensorConfiguration, new byte[] { 1, 0, 3, 0x01, 0xF4 }, None));
             Ok(await cm.SetConfigurationAsync(CommandId.SetSensorConfiguration, new byte[] { 2, 1, 7, 0x00, 0x64 }, None));
-            Assert.Equal(new byte[] { 0, 3, 0x01, 0xF4 }, Sim.State.SensorConfigurations[1]);
             Assert.Equal(new byte[] { 1, 7, 0x00, 0x64 }, Sim.State.SensorConfigurations[2]);
-            Assert.Equal(new byte[] { 0, 3, 0x01, 0xF4 }, (await cm.RequestSensorConfigurationAsync(CommandId.RequestSensorConfiguration, new byte[] { 1 }, None)).Value.PayloadBytes);
+            Assert.Equal(new byte[] { 1, 7, 0x00, 0x64 }, (await cm.RequestSensorConfigurationAsync(CommandId.RequestSensorConfiguration, new byte[] { 2 }, None)).Value.PayloadBytes);
             Fails(await cm.RequestSensorConfigurationAsync(CommandId.RequestSensorConfiguration, new byte[] { 9 }, None), "no sensor 9");
             Fails(await cm.SetConfigurationAsync(CommandId.SetSensorConfiguration, new byte[] { 9, 1 }, None), "no sensor 9");
+            // Last: this writer leaves the echo unread, and a read command sent before it arrives would get that echo.
+            Ok(await cm.SetSensorConfigurationAsync(CommandId.SetSensorConfiguration, new byte[] { 1, 0, 3, 0x01, 0xF4 }, None));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => Sim.State.SensorConfigurations[1].SequenceEqual(new byte[] { 0, 3, 0x01, 0xF4 }), 5000));
             cm.Link.Close();
         }
 

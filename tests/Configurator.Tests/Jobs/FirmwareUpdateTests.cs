@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
-using DeviceSimulator;
 using UI.Core.Communication;
 using UI.Core.Communication.Events;
 using UI.Core.EventMessenger;
@@ -12,19 +10,8 @@ using Xunit;
 
 namespace Configurator.Tests.Jobs
 {
-    public class FirmwareUpdateTests
+    public class FirmwareUpdateTests : DeviceSession
     {
-        private static async Task<(Simulator, Session)> ConnectAsync()
-        {
-            var simulator = new Simulator(0);
-            simulator.Start();
-            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", simulator.Setting.Substring("BLUETOOTH_STANDIN=".Length));
-            var session = new Session(new StringWriter());
-            await session.ExecuteAsync("bluetooth " + simulator.State.BluetoothAddress);
-            Assert.True((await session.Executor.OnConnectAsyncCommand(CancellationToken.None)).IsSuccess);
-            return (simulator, session);
-        }
-
         private static FirmwareConfiguration Container(string imei, string content)
         {
             var path = Path.Combine(Path.GetTempPath(), $"fw-{Guid.NewGuid():N}.bin");
@@ -35,31 +22,27 @@ namespace Configurator.Tests.Jobs
         [Fact]
         public async Task UpdateFirmware_flashes_the_container_reports_each_stage_and_reconnects()
         {
-            var (simulator, session) = await ConnectAsync();
-            using var device = simulator;
-            using var start = session;
+            await ConnectAsync();
             var stages = new List<FirmwareUpdateState>();
             Messenger.Instance.Subscribe<FirmwareUpdatedEventArgs>(GetType(), e => stages.Add(e.State));
 
-            var result = await session.Executor.UpdateFirmware(
-                Container(simulator.State.Imei, $"version=2.0\ndevice_id=3\ndevices={simulator.State.Imei}\n\n03.28.01\n{new string('x', 3000)}"),
-                CancellationToken.None);
+            var result = await Session.Executor.UpdateFirmware(
+                Container(Sim.State.Imei, $"version=2.0\ndevice_id=3\ndevices={Sim.State.Imei}\n\n03.28.01\n{new string('x', 3000)}"),
+                None);
             Messenger.Instance.UnSubscribe<FirmwareUpdatedEventArgs>(GetType());
 
             Assert.Equal(FirmwareUpdateResult.Ok().State, result.State);
             Assert.Equal(
                 new[] { FirmwareUpdateState.Initializing, FirmwareUpdateState.UartMode, FirmwareUpdateState.TransmittionStart, FirmwareUpdateState.Transmiting, FirmwareUpdateState.TransmittionEnd, FirmwareUpdateState.Rebooting, FirmwareUpdateState.Reconnected },
                 stages.Distinct());
-            Assert.Equal("03.28.01", (await session.Executor.OnGetDeviceInfo(CancellationToken.None)).Value.FirmwareVersion);
+            Assert.Equal("03.28.01", (await Session.Executor.OnGetDeviceInfo(None)).Value.FirmwareVersion);
         }
 
         [Fact]
         public async Task UpdateFirmware_maps_each_refusal_to_its_own_result()
         {
-            var (simulator, session) = await ConnectAsync();
-            using var device = simulator;
-            using var start = session;
-            string imei = simulator.State.Imei;
+            string imei = Sim.State.Imei;
+            await ConnectAsync();
             var cases = new (FirmwareConfiguration Configuration, FirmwareUpdateResult Expected)[]
             {
                 (Container("352093089999999", "version=2.0\ndevice_id=3\n\n03.28.01\n"), FirmwareUpdateResult.InvalidImei()),
@@ -71,7 +54,7 @@ namespace Configurator.Tests.Jobs
             };
 
             foreach (var (configuration, expected) in cases)
-                Assert.Equal(expected.State, (await session.Executor.UpdateFirmware(configuration, CancellationToken.None)).State);
+                Assert.Equal(expected.State, (await Session.Executor.UpdateFirmware(configuration, None)).State);
         }
     }
 }
