@@ -11,7 +11,7 @@ namespace Configurator.Tests.Jobs
         private static object Vault(int id) => PropertyVault.Default.GetCurrentValues().Value[id];
 
         [Fact]
-        public async Task A_changed_parameter_is_stored_read_back_into_the_vault_and_saved_to_a_file()
+        public async Task A_changed_parameter_is_stored_read_back_into_the_vault_saved_to_a_file_and_loaded_again()
         {
             await ConnectAsync();
             PropertyVault.Default.UpdateVault(new Dictionary<int, dynamic> { [10001] = 10, [1000] = 300 });
@@ -27,6 +27,9 @@ namespace Configurator.Tests.Jobs
             var file = Path.GetTempFileName();
             Assert.True((await Session.Executor.OnStoreConfigurationToFileAsyncCommand(file, None)).IsSuccess);
             Assert.Contains("10001;25", File.ReadAllLines(file));
+            await Session.ExecuteAsync("set 10001 30");
+            await Session.ExecuteAsync("load " + file);
+            Assert.Equal((ushort)25, Vault(10001));
             File.Delete(file);
         }
 
