@@ -1,6 +1,7 @@
 // Stand-in for 32feet.NET's InTheHand.Net.BluetoothAddress (not served here): a 48-bit address of 12 hex digits.
 using System;
 using System.Globalization;
+using System.Linq;
 
 namespace InTheHand.Net
 {
@@ -38,6 +39,6 @@ namespace InTheHand.Net
 
         public static bool operator !=(BluetoothAddress a, BluetoothAddress b) => !(a == b);
 
-        public override string ToString() => _value.ToString("X12", CultureInfo.InvariantCulture);
+        public override string ToString() => string.Join(":", BitConverter.GetBytes(_value).Take(6).Reverse().Select(x => x.ToString("X2", CultureInfo.InvariantCulture)));
     }
 }
