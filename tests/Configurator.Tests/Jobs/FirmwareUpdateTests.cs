@@ -53,8 +53,11 @@ namespace Configurator.Tests.Jobs
                 (Container(imei, "not a container"), FirmwareUpdateResult.InvalidFw()),
             };
 
-            foreach (var (configuration, expected) in cases)
-                Assert.Equal(expected.State, (await Session.Executor.UpdateFirmware(configuration, None)).State);
+            var results = new List<string>();
+            foreach (var (configuration, _) in cases)
+                results.Add((await Session.Executor.UpdateFirmware(configuration, None)).State);
+
+            Assert.Equal(cases.Select(x => x.Expected.State), results);
         }
     }
 }
