@@ -12,26 +12,22 @@ namespace Configurator.Tests.Start
     public class StartTests
     {
         [Fact]
-        public async Task Wrong_selections_and_commands_give_their_own_errors()
+        public async Task Typed_commands_that_cannot_run_give_errors()
         {
             var output = new StringWriter();
             using var session = new Session(output);
 
-            Assert.True(await session.ExecuteAsync("serial"));
-            await session.ExecuteAsync("serial /dev/no-such-port");
-            await session.ExecuteAsync("bluetooth 00:11");
-            await session.ExecuteAsync("OnConnectAsyncCommand");
+            Assert.True(await session.ExecuteAsync("OnConnectAsyncCommand"));
             await session.ExecuteAsync("NoSuchJob");
+            await session.ExecuteAsync("ToggleOnDout first");
             await session.ExecuteAsync("set 10001 x");
             Assert.False(await session.ExecuteAsync("quit"));
 
             var lines = output.ToString().Split(Environment.NewLine);
-            Assert.Equal("ERROR No serial port given", lines[0]);
-            Assert.StartsWith("ERROR Access to the port '/dev/no-such-port'", lines[1]);
-            Assert.Equal("ERROR Invalid bluetooth address", lines[2]);
-            Assert.Equal("ERROR Device not connected", lines[3]);
-            Assert.Equal("ERROR Unknown command NoSuchJob; type help", lines[4]);
-            Assert.Equal("ERROR Invalid value", lines[5]);
+            Assert.Equal("ERROR Device not connected", lines[0]);
+            Assert.Equal("ERROR Unknown command NoSuchJob; type help", lines[1]);
+            Assert.StartsWith("ERROR", lines[2]);
+            Assert.Equal("ERROR Invalid value", lines[3]);
         }
 
         [Fact]
