@@ -176,11 +176,11 @@ namespace UI.Core.Communication.ConnectionManagers
                 return Result.Fail(result.Error);
             }
 
-            var deleteResult = await AdvancedReadInternal(result.Value,
-                    (ushort) AdvancedCommand.ResponseId.FileManagementRequestResponse, cancellationToken)
+            var deleteResult = await Link.WriteAsync(result.Value, cancellationToken).OnSuccess(() => AdvancedReadInternal(result.Value,
+                    (ushort) AdvancedCommand.ResponseId.FileManagementRequestResponse, cancellationToken))
                 .ConfigureAwait(false);
 
-            return Result.Ok();
+            return deleteResult.IsFailure ? deleteResult : new FileDeleteAckParser(deleteResult.Value).GetValue();
         }
     }
 }
