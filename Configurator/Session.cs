@@ -142,7 +142,7 @@ namespace Configurator
                 if (p.ParameterType == typeof(CancellationToken))
                     return CancellationToken.None;
                 if (p.ParameterType == typeof(Dictionary<int, object>))
-                    return changes = PropertyVault.Default.ResolveChanges().Value.ToDictionary(x => x.Key, x => (object)x.Value);
+                    return changes = PropertyVault.Default.ResolveChanges().Value;
                 if (arguments.Count == 0)
                     return p.DefaultValue;
                 if (p.ParameterType == typeof(FirmwareConfiguration))
@@ -164,7 +164,7 @@ namespace Configurator
             if (result is Result<List<ResponseValue>> read && read.IsSuccess && method.Name == nameof(CommandExecutor.OnReadConfigurationAsyncCommand))
                 Print(await PropertyVault.Default.UpdatePropertyVaultWithNewValues(read.Value));
             if (result is Result stored && stored.IsSuccess && changes != null)
-                PropertyVault.Default.UpdateVault(changes.ToDictionary(x => x.Key, x => (dynamic)x.Value));
+                PropertyVault.Default.UpdateVault(changes);
             if (result is Result<DeviceInfo> info && info.IsSuccess)
                 Fill(info.Value);
         }
