@@ -97,9 +97,9 @@ namespace Configurator
                         break;
                 }
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is OverflowException)
+            catch (Exception e)
             {
-                _output.WriteLine($"ERROR {e.Message}");
+                _output.WriteLine($"ERROR {(e is TargetInvocationException ? e.InnerException : e).Message}");
             }
 
             return true;

@@ -1,5 +1,5 @@
 // Stand-in for the device (a vehicle tracker): keyword, lock and SIM PIN. A set keyword locks the configuration until it
-// is entered or the unlock code is given; ":cfg_disconnect" and a restart lock it again. Keyword commands
+// is entered or the unlock code is given; ":cfg_disconnect", a closed link and a restart lock it again. Keyword commands
 // (":cfg_keyword_set:<kw>,<repeat>", ":cfg_keyword_enter:<kw>", ":cfg_keyword_change:<old>,<new>", ":cfg_keyword_status",
 // ":cfg_keyword_remove", ":cfg_amdkey:<hex>" with FF = remove, ":cfg_unlock:<code>") answer "<KEYWORD>:<set>,<unlocked>",
 // or "<KEYWORD_ERROR>:<reason>" when refused. The unlock code is 4 bytes made from the IMEI and the keyword (all 0 while

@@ -122,6 +122,7 @@ namespace DeviceSimulator
                 lock (_connections)
                     _connections.Remove(connection);
                 connection.Client.Dispose();
+                State.Unlocked = false;
             }
 
             if (connection.Restart)

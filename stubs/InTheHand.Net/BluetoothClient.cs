@@ -13,7 +13,8 @@ namespace InTheHand.Net.Sockets
 
         public BluetoothEndPoint RemoteEndPoint { get; private set; }
 
-        public bool Connected => Client?.Connected ?? false;
+        // A radio link ends when the device goes away (reboot, power off): a connection its peer closed is not connected.
+        public bool Connected => Client is { Connected: true } && !(Client.Poll(0, SelectMode.SelectRead) && Client.Available == 0);
 
         public void Connect(BluetoothEndPoint remoteEndPoint)
         {

@@ -11,6 +11,7 @@ namespace SerialPortWrapper
     sealed class SerialPortLink : ILink
     {
         const int BaudRate = 115200;
+        const int WriteTimeoutMilliseconds = 5000;
         ILog _log = LogManager.GetLogger("Serial link [-]");
         SerialPort _port;
         readonly SerialPortWriter _writer = new SerialPortWriter();
@@ -72,7 +73,19 @@ namespace SerialPortWrapper
         public Task<bool> WriteAsync(byte[] array, int offset, int count, CancellationToken cancellationToken) =>
             _writer.WriteAsync(_port, array, offset, count, cancellationToken);
 
-        public Task<Result> WriteAsync(ICommand command, CancellationToken token = default) =>
-            Connected ? _writer.WriteAsync(_port, command, token) : Task.FromResult(Result.Fail("Serial port not open", _log));
+        public async Task<Result> WriteAsync(ICommand command, CancellationToken token = default)
+        {
+            if (!Connected)
+                return Result.Fail("Serial port not open", _log);
+
+            // A port whose device went away takes writes and never ends them: the write fails after a time instead,
+            // and the port closes, as a Bluetooth link does, so that the next job reopens it.
+            using var limit = CancellationTokenSource.CreateLinkedTokenSource(token);
+            limit.CancelAfter(WriteTimeoutMilliseconds);
+            var result = await _writer.WriteAsync(_port, command, limit.Token).ConfigureAwait(false);
+            if (result.IsFailure)
+                Close();
+            return result;
+        }
     }
 }

@@ -24,6 +24,28 @@ namespace Configurator.Tests.Jobs
         }
 
         [Fact]
+        public async Task A_failed_open_leaves_the_link_free_for_the_right_device()
+        {
+            await Session.ExecuteAsync("bluetooth 00:11:22:33:44:66");
+            Assert.False(Session.Device.Initialized);
+
+            await Session.ExecuteAsync($"bluetooth {Sim.State.BluetoothAddress}");
+            Assert.True(Session.Device.Initialized, Output.ToString());
+        }
+
+        [Fact]
+        public async Task A_job_reconnects_by_itself_after_the_device_restarted()
+        {
+            await Session.ExecuteAsync($"bluetooth {Sim.State.BluetoothAddress}");
+            Assert.True((await Session.Executor.OnGetInternalStatus(None)).IsSuccess);
+            Assert.True((await Session.Executor.OnRebootAsyncCommand(None)).IsSuccess);
+            await Task.Delay(1000);
+
+            var status = await Session.Executor.OnGetInternalStatus(None);
+            Assert.True(status.IsSuccess, status.IsFailure ? status.Error : null);
+        }
+
+        [Fact]
         public async Task Wrong_ports_and_a_silent_device_give_the_jobs_errors()
         {
             await Session.ExecuteAsync("bluetooth 00:11");

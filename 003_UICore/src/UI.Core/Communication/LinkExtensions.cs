@@ -14,6 +14,8 @@ namespace UI.Core.Communication
         // Opens the target, asks for its info and closes it again.
         public static async Task<Result<DeviceInfo>> TryGetDeviceInfoFromLink(this ILink link, string target, int timeout, CancellationToken cancellationToken)
         {
+            if (!link.Connected)
+                link.Close();
             var open = await link.OpenAsync(target, cancellationToken).ConfigureAwait(false);
             if (open.IsFailure)
                 return Result.Fail<DeviceInfo>(open.Error);

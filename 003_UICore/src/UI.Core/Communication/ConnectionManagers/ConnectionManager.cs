@@ -35,6 +35,9 @@ namespace UI.Core.Communication.ConnectionManagers
 
         private readonly AsyncSemaphore _semaphore = new AsyncSemaphore();
 
+        // The address a device last answered on: where the link reopens when a job finds it closed.
+        private string _address;
+
         private ConnectionManager(ILink link, int timeout)
         {
             Link = link;
@@ -52,7 +55,8 @@ namespace UI.Core.Communication.ConnectionManagers
                 return Result.Success();
             }
 
-            Result result = await Link.OpenAsync(Link.Address, cancellationToken);
+            Link.Close();
+            Result result = await Link.OpenAsync(_address, cancellationToken);
 
             if (result.IsFailure)
             {
@@ -61,7 +65,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
             try 
             {
-                Log.InfoFormat("Trying to connect to {0}", Link.Address);
+                Log.InfoFormat("Trying to connect to {0}", _address);
                 const byte retryCount = 3;
 
                 for (byte i = 0; i < retryCount; i++)
@@ -131,7 +135,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 return await GetDeviceInfoInternal(cancellationToken);
             }
 
-            return await Link.TryGetDeviceInfoFromLink(target, Timeout, cancellationToken);
+            return await Link.TryGetDeviceInfoFromLink(target, Timeout, cancellationToken).OnSuccess(() => _address = target);
         }
 
         public async Task<LinkGuard> LockAsync(CancellationToken cancellationToken) => await LinkGuard.LockAsync(Link, _semaphore, cancellationToken);
@@ -146,10 +150,9 @@ namespace UI.Core.Communication.ConnectionManagers
                     {
                         return Result.Success();
                     }
-
-                    Link.Close();
                 }
 
+                Link.Close();
                 string targetLog = "best port available";
 
                 if (target != null)
@@ -196,6 +199,7 @@ namespace UI.Core.Communication.ConnectionManagers
                         await TaskEx.Delay(500, cancellationToken);
                     }
 
+                    _address = target;
                     return Result.Success();
                 }
                 catch (OperationCanceledException)
@@ -456,7 +460,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     {
                         if (target == null)
                         {
-                            Result<DeviceInfo> deviceInfo = Link.TryGetDeviceInfoFromLink(Link.Address, Timeout, cancellationToken).Result;
+                            Result<DeviceInfo> deviceInfo = Link.TryGetDeviceInfoFromLink(_address, Timeout, cancellationToken).Result;
 
                             if (deviceInfo.IsSuccess && deviceInfo.Value != null)
                             {
