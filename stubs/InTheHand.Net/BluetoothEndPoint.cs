@@ -5,14 +5,9 @@ namespace InTheHand.Net
 {
     public sealed class BluetoothEndPoint
     {
-        public BluetoothEndPoint(BluetoothAddress address, Guid service)
-        {
-            Address = address;
-            Service = service;
-        }
+        // The service is always the serial port profile here: the stand-in has one connection per device.
+        public BluetoothEndPoint(BluetoothAddress address, Guid service) => Address = address;
 
         public BluetoothAddress Address { get; }
-
-        public Guid Service { get; }
     }
 }

@@ -14,8 +14,6 @@ namespace Jalterex.Functional
 
         public bool HasValue { get; }
 
-        public bool HasNoValue => !HasValue;
-
         public T Value => HasValue ? _value : throw new InvalidOperationException("Maybe has no value");
 
         public static implicit operator Maybe<T>(T value) => new Maybe<T>(value);

@@ -26,12 +26,12 @@ namespace SerialPortWrapper
         public Task<Result> OpenAsync(string address, CancellationToken cancellationToken = default)
         {
             if (LinkCreated)
-                return Task.FromResult(Result.Fail($"Link not closed. Address {address} rejected", _log));
+                return TaskEx.FromResult(Result.Fail($"Link not closed. Address {address} rejected", _log));
             if (string.IsNullOrEmpty(address))
-                return Task.FromResult(Result.Fail("No serial port given", _log));
+                return TaskEx.FromResult(Result.Fail("No serial port given", _log));
 
             _log = LogManager.GetLogger($"Serial link [{address}]");
-            return Task.Run(() =>
+            return TaskEx.Run(() =>
             {
                 var port = new SerialPort(address, BaudRate) { ReadTimeout = SerialPort.InfiniteTimeout };
                 try
@@ -65,10 +65,10 @@ namespace SerialPortWrapper
             _reader.ReadAsync(_port, array, offset, count, cancellationToken);
 
         public Task<Maybe<Response>> ReadAsync(CancellationToken cancellationToken, byte[] expectedEnd = null) =>
-            Connected ? _reader.ReadAsync(_port, cancellationToken, expectedEnd) : Task.FromResult(default(Maybe<Response>));
+            Connected ? _reader.ReadAsync(_port, cancellationToken, expectedEnd) : TaskEx.FromResult(default(Maybe<Response>));
 
         public Task<Maybe<Response>> ReadAsync(byte[] protocolId, byte[] commandId, CancellationToken cancellationToken) =>
-            Connected ? _reader.ReadAsync(_port, protocolId, commandId, cancellationToken) : Task.FromResult(default(Maybe<Response>));
+            Connected ? _reader.ReadAsync(_port, protocolId, commandId, cancellationToken) : TaskEx.FromResult(default(Maybe<Response>));
 
         public Task<bool> WriteAsync(byte[] array, int offset, int count, CancellationToken cancellationToken) =>
             _writer.WriteAsync(_port, array, offset, count, cancellationToken);

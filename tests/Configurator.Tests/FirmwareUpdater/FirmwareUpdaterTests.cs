@@ -94,8 +94,8 @@ namespace Configurator.Tests.FirmwareUpdater
         [Fact]
         public void Port_factory_chooses_a_serial_port_for_COM_names_and_Bluetooth_otherwise()
         {
-            Assert.Equal(PortType.COM, PortFactory.Default.Create("COM3").Type);
-            Assert.Equal(PortType.BlueTooth, Port().Type);
+            Assert.Equal(PortType.COM, ((Port)PortFactory.Default.Create("COM3")).Type);
+            Assert.Equal(PortType.BlueTooth, ((Port)Port()).Type);
         }
     }
 }

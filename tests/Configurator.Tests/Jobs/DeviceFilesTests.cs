@@ -92,7 +92,7 @@ namespace Configurator.Tests.Jobs
             Ok(await Session.Executor.OnReadRecordsAsyncCommand(file, None));
 
             Assert.Equal(expected, File.ReadAllBytes(file.FullName));
-            Assert.Equal(new[] { "Initializing 0", "TotalRecordsCount 2", "ValidRecordsCount 2", "ValidRecordsCount 3", "TransmittionEnd 0" }, events);
+            Assert.Equal(new[] { "Initializing 0", "TotalRecordsCount 2", "ValidRecordsCount 1", "ValidRecordsCount 2", "TransmittionEnd 0" }, events);
             Fails(await Session.Executor.OnReadRecordsAsyncCommand(file, None), "There are no records");
         }
     }

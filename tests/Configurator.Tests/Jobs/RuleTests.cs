@@ -72,7 +72,7 @@ namespace Configurator.Tests.Jobs
 
             var info = DeviceInfo.Parse(Answer("<CFG_INFO>:352093081234567,FMB,1.0,03.27.07\r"), "port").Value;
             Assert.Equal(("352093081234567", "03.27.07"), (info.Imei, info.FirmwareVersion));
-            Assert.True(DeviceInfo.Parse(Answer("<CFG_INFO>:1,2\r"), "port").HasNoValue);
+            Assert.False(DeviceInfo.Parse(Answer("<CFG_INFO>:1,2\r"), "port").HasValue);
         }
 
         [Fact]
@@ -80,7 +80,7 @@ namespace Configurator.Tests.Jobs
         {
             var token = CancellationToken.None;
             var answer = await ResultTimeoutExtension.ExecuteWithTimeout(t => { token = t; return Task.Delay(-1, t).ContinueWith(_ => default(Maybe<Response>)); }, 100, "late", CancellationToken.None);
-            Assert.True(answer.HasNoValue);
+            Assert.False(answer.HasValue);
             Assert.True(token.IsCancellationRequested);
             Assert.Equal("late", (await Task.Delay(-1).ContinueWith(_ => Result.Ok()).ExecuteWithTimeout(100, "late", CancellationToken.None)).Error);
         }

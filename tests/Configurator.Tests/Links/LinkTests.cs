@@ -63,7 +63,7 @@ namespace Configurator.Tests.Links
             Assert.Equal(1, frame.Value.RealId);
 
             await link.WriteAsync(new TextCommand("wrong\r"));
-            Assert.True((await link.ReadAsync(ProtocolId, RequestId, Within(3000))).HasNoValue);
+            Assert.False((await link.ReadAsync(ProtocolId, RequestId, Within(3000))).HasValue);
 
             link.Close();
             Assert.False(link.Connected);

@@ -6,8 +6,6 @@ namespace Jalterex.FirmwareUpdater
 {
     public interface IPort : IDisposable
     {
-        PortType Type { get; }
-        string Name { get; }
         DeviceType DeviceType { get; }
         void SetDeviceType(DeviceType deviceType);
         Task<bool> OpenAsync(int timeout, CancellationToken cancellationToken = default);

@@ -13,9 +13,6 @@ namespace UI.Core.Config
         }
 
         [XmlAttribute]
-        public string Name { get; set; }
-
-        [XmlAttribute]
         public int ParameterId { get; set; }
 
         [XmlAttribute]

@@ -2,10 +2,5 @@ namespace UI.Core.Conventions
 {
     public enum SimStatus
     {
-        Unknown,
-        NotInserted,
-        Ready,
-        PinRequired,
-        PukRequired
     }
 }

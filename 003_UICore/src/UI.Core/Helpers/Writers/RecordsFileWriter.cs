@@ -13,11 +13,11 @@ namespace UI.Core.Helpers.Writers
             _file = file;
         }
 
-        // Returns the number of chunks written so far.
+        // The first write is the IMEI header; returns the number of record chunks written after it.
         public int Write(byte[] bytes)
         {
             _data.Write(bytes, 0, bytes.Length);
-            return ++_chunks;
+            return _chunks++;
         }
 
         public void Save() => FileStore.Instance.Save(_file.FullName, _data.ToArray());
