@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using InTheHand.Net.Sockets;
@@ -11,7 +10,7 @@ namespace SerialPortWrapper
 {
     sealed class BlueToothReader
     {
-        const int SilenceMicroseconds = 200000;
+        const int SilenceMilliseconds = 200;
         static readonly ILog Log = LogManager.GetLogger(typeof(BlueToothReader).FullName);
 
         public async Task<int> ReadAsync(BluetoothClient client, byte[] array, int offset, int count, CancellationToken cancellationToken)
@@ -37,10 +36,21 @@ namespace SerialPortWrapper
             {
                 while (true)
                 {
-                    if (untilSilence && !await Task.Run(() => client.Client.Poll(received.Length == 0 ? 5 * SilenceMicroseconds : SilenceMicroseconds, SelectMode.SelectRead), cancellationToken).ConfigureAwait(false))
-                        break;
+                    int read;
+                    using (var silence = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+                    {
+                        if (untilSilence)
+                            silence.CancelAfter(received.Length == 0 ? 5 * SilenceMilliseconds : SilenceMilliseconds);
+                        try
+                        {
+                            read = await client.GetStream().ReadAsync(buffer, 0, buffer.Length, silence.Token).ConfigureAwait(false);
+                        }
+                        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+                        {
+                            break;
+                        }
+                    }
 
-                    int read = await client.GetStream().ReadAsync(buffer, 0, buffer.Length, cancellationToken).ConfigureAwait(false);
                     if (read <= 0)
                         return (Response)null;
 
