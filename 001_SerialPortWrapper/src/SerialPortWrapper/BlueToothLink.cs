@@ -70,6 +70,7 @@ namespace SerialPortWrapper
                 }
                 catch (SocketException e)
                 {
+                    Close();
                     if (e.NativeErrorCode != 10022)
                         return Result.Fail(e.Message, _log);
 
@@ -81,6 +82,7 @@ namespace SerialPortWrapper
                 }
                 catch (Exception e)
                 {
+                    Close();
                     return Result.Fail(e.Message, _log);
                 }
 

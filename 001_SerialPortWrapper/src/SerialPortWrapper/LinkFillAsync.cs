@@ -38,6 +38,9 @@ namespace SerialPortWrapper
                     int received = await link.ReadAsync(array, offset, count, cancellationToken)
                         .ConfigureAwait(false);
 
+                    if (received <= 0)
+                        break;
+
                     offset += received;
                     count -= received;
 

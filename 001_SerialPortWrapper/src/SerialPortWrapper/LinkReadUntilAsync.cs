@@ -42,6 +42,7 @@ namespace SerialPortWrapper
         private static async Task<byte[]> ReadUntilAsyncImpl(ILink link, Func<(byte[], int, int), bool> predicate, TimeSpan timeout, CancellationToken cancellationToken)
         {
             TaskCompletionSource<byte[]> completion = new TaskCompletionSource<byte[]>();
+            using var receiving = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             Timer timerRegistration = null;
             var cancellationTokenRegistration = default(CancellationTokenRegistration);
 
@@ -58,12 +59,13 @@ namespace SerialPortWrapper
                     cancellationTokenRegistration = cancellationToken.Register(x => ((TaskCompletionSource<byte[]>)x).TrySetResult(null), completion);
                 }
 
-                ReceiveDataAsync(completion, link, predicate, cancellationToken);
+                ReceiveDataAsync(completion, link, predicate, receiving.Token);
 
                 return await completion.Task.ConfigureAwait(false);
             }
             finally
             {
+                receiving.Cancel();
                 cancellationTokenRegistration.Dispose();
                 timerRegistration?.Dispose();
             }
@@ -86,6 +88,9 @@ namespace SerialPortWrapper
                 {
                     int received = await link.ReadAsync(buffer, start, left, cancellationToken)
                         .ConfigureAwait(false);
+
+                    if (received <= 0)
+                        break;
 
                     start += received;
                     left -= received;
@@ -114,9 +119,9 @@ namespace SerialPortWrapper
             {
                 completion.TrySetResult(null);
             }
-            catch (Exception)
+            catch (Exception e) // exception must have completion
             {
-                completion.TrySetResult(null);
+                completion.TrySetException(e);
             }
             finally
             {

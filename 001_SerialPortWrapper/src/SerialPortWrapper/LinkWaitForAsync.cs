@@ -42,6 +42,7 @@ namespace SerialPortWrapper
         private static async Task<bool> WaitForAsyncImpl(ILink link, byte[] array, int offset, int count, TimeSpan timeout, CancellationToken cancellationToken)
         {
             TaskCompletionSource<bool> completion = new TaskCompletionSource<bool>();
+            using var receiving = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             Timer timerRegistration = null;
             var cancellationTokenRegistration = default(CancellationTokenRegistration);
 
@@ -58,12 +59,13 @@ namespace SerialPortWrapper
                     cancellationTokenRegistration = cancellationToken.Register(x => ((TaskCompletionSource<bool>)x).TrySetResult(false), completion);
                 }
 
-                ReceiveDataAsync(completion, link, array, offset, count, cancellationToken);
+                ReceiveDataAsync(completion, link, array, offset, count, receiving.Token);
 
                 return await completion.Task.ConfigureAwait(false);
             }
             finally
             {
+                receiving.Cancel();
                 cancellationTokenRegistration.Dispose();
                 timerRegistration?.Dispose();
             }
@@ -88,6 +90,9 @@ namespace SerialPortWrapper
                 {
                     int received = await link.ReadAsync(buffer, start, left, cancellationToken)
                         .ConfigureAwait(false);
+
+                    if (received <= 0)
+                        break;
 
                     start += received;
                     left -= received;

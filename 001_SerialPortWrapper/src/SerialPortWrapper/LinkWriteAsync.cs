@@ -18,17 +18,17 @@ namespace SerialPortWrapper
 
         public static Task<bool> WriteAsync(this ILink link, byte[] array, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            return link.WriteAsync(array, 0, array.Length, cancellationToken);
+            return link.WriteAsync(array, 0, array.Length, timeout, cancellationToken);
         }
 
         public static Task<bool> WriteAsync(this ILink link, byte[] array, int offset, int count, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            return link.WriteAsync(array, offset, count, cancellationToken);
+            return ExecuteWithTimeoutAsync.ExecuteAsync(token => link.WriteAsync(array, offset, count, token), (int)timeout.TotalMilliseconds, cancellationToken);
         }
 
         public static Task<bool> WriteAsync(this ILink link, ArraySegment<byte> arraySegment, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            return link.WriteAsync(arraySegment.Array, arraySegment.Offset, arraySegment.Count, cancellationToken);
+            return link.WriteAsync(arraySegment.Array, arraySegment.Offset, arraySegment.Count, timeout, cancellationToken);
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -103,7 +105,46 @@ namespace Configurator.Tests.Links
             await link.WriteAsync(new TextCommand("y"), CancellationToken.None);
             Assert.True(await link.FillAsync(new byte[1], Within(3000)));
             Assert.False(await link.FillAsync(new byte[10], Within(300)));
+
+            // A read or wait that timed out leaves what comes later to the next read.
+            Assert.Null(await link.ReadUntilAsync((byte)'\n', TimeSpan.FromMilliseconds(200), CancellationToken.None));
+            Assert.False(await link.WaitForAsync(Encoding.ASCII.GetBytes("never"), TimeSpan.FromMilliseconds(200), CancellationToken.None));
+            await link.WriteAsync(new TextCommand("z\n"), CancellationToken.None);
+            Assert.Equal("echo:z\n", Encoding.ASCII.GetString(await link.ReadUntilAsync((byte)'\n', Within(3000)) ?? new byte[0]));
             link.Close();
+        }
+
+        [Fact]
+        public async Task Link_helpers_end_on_a_link_that_is_gone_and_a_write_keeps_its_timeout()
+        {
+            ILink closed = Link.BlueTooth();
+            var fill = Task.Run(() => closed.FillAsync(new byte[4], CancellationToken.None));
+            var until = Task.Run(() => closed.ReadUntilAsync((byte)'\n', CancellationToken.None));
+            var wait = Task.Run(() => closed.WaitForAsync(new byte[] { 1 }, CancellationToken.None));
+            var all = Task.WhenAll(fill, until, wait);
+            Assert.Same(all, await Task.WhenAny(all, Task.Delay(3000)));
+            Assert.Equal((false, null, false), (await fill, await until, await wait));
+
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", $"{Address}@127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
+            ILink link = Link.BlueTooth();
+            Assert.True((await link.OpenAsync(Address, CancellationToken.None)).IsSuccess);
+            var write = link.WriteAsync(new byte[64 << 20], TimeSpan.FromMilliseconds(300), CancellationToken.None);
+            Assert.Same(write, await Task.WhenAny(write, Task.Delay(5000)));
+            Assert.False(await write);
+            link.Close();
+            silent.Stop();
+
+            using var peer = new TcpPeer(Device);
+            var pty = new PtyBridge(peer.Port);
+            ILink serial = await Open("serial", peer, pty);
+            var read = serial.ReadAsync(Within(10000), new byte[] { (byte)'\r' });
+            await Task.Delay(300);
+            pty.Dispose();
+            Assert.Same(read, await Task.WhenAny(read, Task.Delay(5000)));
+            Assert.False((await read).HasValue);
+            serial.Close();
         }
 
         [Fact]
@@ -113,6 +154,9 @@ namespace Configurator.Tests.Links
             Assert.Equal(-123456, EndianBitConverter.ToInt32(EndianBitConverter.GetBytes(-123456)));
             Assert.Equal(0xFEDCBA9876543210UL, EndianBitConverter.ToUInt64(EndianBitConverter.GetBytes(0xFEDCBA9876543210UL)));
             Assert.Equal((short)-2, EndianBitConverter.ToInt16(new byte[] { 9, 0xFF, 0xFE }, 1));
+            byte[] single = EndianBitConverter.GetBytes(1.5f);
+            Assert.Equal((1.5f, 1.5f), (EndianBitConverter.ToSingle(single), EndianBitConverter.ToSingle(single)));
+            Assert.Equal(-2f, EndianBitConverter.ToSingle(EndianBitConverter.GetBytes(-2f).Append((byte)9).ToArray()));
         }
 
         [Fact]

@@ -111,8 +111,7 @@ namespace SerialPortWrapper
 
         public static float ToSingle(byte[] bytes)
         {
-            if (IsLittleEndian) Array.Reverse(bytes);
-            return BitConverter.ToSingle(bytes, 0);
+            return BitConverter.Int32BitsToSingle(ToInt32(bytes, 0));
         }
 
         public static double ToDouble(byte[] bytes)

@@ -25,7 +25,7 @@ namespace SerialPortWrapper
                 try
                 {
                     var timeoutTask = TaskEx.Delay(200, cancellationToken);
-                    var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                    using var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                     var readTask = serialStream.ReadAsync(_readBuffer, count, _readBuffer.Length - count, readCancellation.Token);
                     await (await TaskEx.WhenAny(readTask, timeoutTask).ConfigureAwait(false)).ConfigureAwait(false);
                     if (timeoutTask.IsCompleted && (expectedEnd == null || expectedEnd.Length == 0))
@@ -43,6 +43,7 @@ namespace SerialPortWrapper
                 catch (Exception ex)
                 {
                     Log.ErrorFormat("({0}) Error while reading: {1}", portName, ex);
+                    return (Response)null;
                 }
 
                 if (expectedEnd != null && expectedEnd.Length > 0 && count >= expectedEnd.Length)
