@@ -109,7 +109,7 @@ namespace Jalterex.FirmwareUpdater
 
             ReadState state = new ReadState(this, _socket, cancellationToken);
 
-            _socket.BeginReceive(array, offset, count, SocketFlags.None, ReadState.Callback, state);
+            TaskToAsyncResult.Begin(_socket.ReceiveAsync(new ArraySegment<byte>(array, offset, count), SocketFlags.None, cancellationToken).AsTask(), ReadState.Callback, state);
 
             return state.Task;
         }
@@ -313,7 +313,7 @@ namespace Jalterex.FirmwareUpdater
 
                 try
                 {
-                    int received = _socket.EndReceive(result);
+                    int received = TaskToAsyncResult.End<int>(result);
                     _port.OnReadCompleted(received);
                     _completion.TrySetResult(received);
                 }
@@ -377,7 +377,7 @@ namespace Jalterex.FirmwareUpdater
             private void OnCancelled()
             {
                 _completion.TrySetResult(DiscoverDeviceResult.Cancelled);
-                _component.Dispose();
+                _component?.Dispose();
             }
 
             private void OnProgress(object sender, DiscoverDevicesEventArgs e)

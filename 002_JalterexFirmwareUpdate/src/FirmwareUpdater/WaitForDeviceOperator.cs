@@ -8,7 +8,7 @@ namespace Jalterex.FirmwareUpdater
     {
         private const int WaitTimeout = 60000;
 
-        // Waits until the port is there and a device answers on it (the given device: the one with its IMEI); null when none came in time.
+        // Waits until the port is there and a device answers on it (the given device: the one with its IMEI); null when none came in time; a cancelled wait throws.
         public static async Task<Device> WaitForDeviceAsync(IPort port, Device device, CancellationToken cancellationToken)
         {
             using (var cancellation = TimeCancellation.FromMilliseconds(WaitTimeout))
@@ -34,6 +34,7 @@ namespace Jalterex.FirmwareUpdater
                     }
                 }
 
+                cancellationToken.ThrowIfCancellationRequested();
                 return null;
             }
         }

@@ -7,9 +7,14 @@ namespace Jalterex.FirmwareUpdater
     {
         private readonly CancellationTokenSource _source;
 
-        private TimeCancellation(int milliseconds) => _source = new CancellationTokenSource(milliseconds);
+        private TimeCancellation(int milliseconds, CancellationToken cancellationToken)
+        {
+            _source = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            _source.CancelAfter(milliseconds);
+        }
 
-        public static TimeCancellation FromMilliseconds(int milliseconds) => new TimeCancellation(milliseconds);
+        // Cancelled after the time, or sooner with the given token.
+        public static TimeCancellation FromMilliseconds(int milliseconds, CancellationToken cancellationToken = default) => new TimeCancellation(milliseconds, cancellationToken);
 
         public CancellationToken Token => _source.Token;
 

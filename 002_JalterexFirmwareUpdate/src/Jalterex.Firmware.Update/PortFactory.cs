@@ -50,7 +50,9 @@ namespace Jalterex.FirmwareUpdater
 				x = Normalize(x);
 				y = Normalize(y);
 
-				return StringComparer.OrdinalIgnoreCase.Compare(x, y);
+				return int.TryParse(x, out var a) && int.TryParse(y, out var b) && a != b
+					? a.CompareTo(b)
+					: StringComparer.OrdinalIgnoreCase.Compare(x, y);
 			}
 
 			private static String Normalize(String name)

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using Configurator.Tests.Support;
 using DeviceSimulator;
 using Jalterex.Firmware;
 using Jalterex.FirmwareUpdater;
@@ -82,6 +85,41 @@ namespace Configurator.Tests.FirmwareUpdater
             var refused = await Assert.ThrowsAsync<ValidateVersionException>(() => Port().ValidateVersionAsync(Device.Create(DeviceType.FMB, Imei, "03.27.07"), container));
             Assert.Equal(ValidateVersionError.Timeout, refused.Error);
             silent.Stop();
+        }
+
+        [Fact]
+        public async Task Device_that_never_enters_boot_mode_fails_the_flash_by_itself()
+        {
+            using var peer = new TcpPeer(chunk => Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(chunk) switch
+            {
+                ".tst_device_info\r\n" => "tst:fm_device_inf:03.27.07\r\n",
+                ".tst_imei\r\n" => $"tst:imei:{Imei}\r\n",
+                _ => string.Empty,
+            }));
+            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", $"00:11:22:33:44:55@127.0.0.1:{peer.Port}");
+            var file = ContainerFile("device_id=3", "03.28.01\n");
+            var events = new FlashOperationEvents();
+            var seen = new List<FlashOperationEventArgs>();
+            events.Notification += (o, e) => seen.Add(e);
+
+            var flash = Port().FlashAsync(file, ContainerLoader.FromFile(file), events);
+            Assert.Same(flash, await Task.WhenAny(flash, Task.Delay(90000)));
+            await Assert.ThrowsAsync<FlashOperationFailedException>(() => flash);
+            Assert.Contains(seen, e => e is FlashOperationFailedEventArgs { State: FlashOperationState.EnterBootMode });
+        }
+
+        [Fact]
+        public async Task Port_read_that_timed_out_leaves_later_data_to_the_next_read()
+        {
+            using var peer = new TcpPeer(chunk => chunk);
+            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", $"00:11:22:33:44:55@127.0.0.1:{peer.Port}");
+            var port = Port();
+            Assert.True(await port.OpenAsync(1000));
+
+            Assert.Equal(string.Empty, await port.ReadStringAsync(200));
+            Assert.True(await port.WriteStringAsync("ping"));
+            Assert.Equal("ping", await port.ReadStringAsync(3000));
+            await port.CloseAsync(CancellationToken.None);
         }
 
         [Fact]

@@ -22,7 +22,7 @@ internal sealed class DeviceInfoOperation : Operation<Device>
     /// <inheritdoc />
     public override async Task<Device> TryExecute(IPort port, int timeout, CancellationToken cancellationToken)
     {
-        using var cancellation = TimeCancellation.FromMilliseconds(5000);
+        using var cancellation = TimeCancellation.FromMilliseconds(timeout > 0 ? timeout : 5000, cancellationToken);
 
         var (version, type, name) = await DetectVersion(port, cancellation).ConfigureAwait(false);
         if (!version)

@@ -63,9 +63,10 @@ internal sealed class EnterBootModeOperation : Operation<EnterBootModeOperation.
             else if (port.DeviceType == DeviceType.FMB)
             {
                 var result = string.Empty;
-                while (true)
+                using var bootMessage = TimeCancellation.FromMilliseconds(10000, cancellationToken);
+                while (!bootMessage.Token.IsCancellationRequested)
                 {
-                    var response = await PortReadStringAsync.ReadStringAsync(port, cancellationToken)
+                    var response = await PortReadStringAsync.ReadStringAsync(port, bootMessage.Token)
                         .ConfigureAwait(false);
 
                     if (response == null)
@@ -101,7 +102,7 @@ internal sealed class EnterBootModeOperation : Operation<EnterBootModeOperation.
                 await PortOpenAsync.OpenAsync(port, cancellationToken).ConfigureAwait(false);
             }
 
-            using var cancellation = TimeCancellation.FromMilliseconds(10000);
+            using var cancellation = TimeCancellation.FromMilliseconds(10000, cancellationToken);
 
             while (true)
             {
