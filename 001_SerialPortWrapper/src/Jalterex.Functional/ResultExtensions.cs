@@ -103,19 +103,6 @@ namespace Jalterex.Functional
             return result.IsSuccess ? await func().ConfigureAwait(false) : Result.Fail<K>(result.Error);
         }
 
-        public static async Task<Result<K>> OnSuccessTry<T, K>(this Task<Result<T>> task, Func<T, Result<K>> func)
-        {
-            Result<T> result = await task.ConfigureAwait(false);
-            try
-            {
-                return result.OnSuccess(func);
-            }
-            catch (Exception e)
-            {
-                return Result.Fail<K>(e.Message);
-            }
-        }
-
         public static async Task<Result> OnFailure(this Task<Result> task, Action action)
         {
             Result result = await task.ConfigureAwait(false);

@@ -30,7 +30,7 @@ namespace Jalterex.WPF.Base
             CanExecuteChanged?.Invoke(this, EventArgs.Empty);
             try
             {
-                await _execute(_running.Token).ConfigureAwait(false);
+                await _execute(_running.Token);
             }
             finally
             {

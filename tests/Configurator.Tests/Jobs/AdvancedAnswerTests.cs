@@ -65,6 +65,25 @@ namespace Configurator.Tests.Jobs
         }
 
         [Fact]
+        public async Task A_packet_lost_from_a_many_packet_answer_fails_the_job()
+        {
+            var countId = ResponseId.Ack;
+            using var peer = new TcpPeer(chunk => chunk[0] != 0x12 ? Encoding.ASCII.GetBytes("<CFG_INFO>:1,FMB,1,1\r")
+                : Answer(chunk, (ushort)countId, new byte[] { 0, 1 }).Data.Concat(Answer(chunk, (ushort)ResponseId.Ack, new byte[] { 1 }, 1).Data).ToArray());
+            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", $"00:11:22:33:44:55@127.0.0.1:{peer.Port}");
+            var manager = ConnectionManager.CreateBlueTooth();
+            Ok(await manager.Connect("00:11:22:33:44:55", None));
+
+            Fails(await manager.ReadBleServicesAsync(new byte[6], None), "Invalid CRC");
+            Fails(await manager.ReadBleServicesAsync(None), "Invalid CRC");
+            Fails(await manager.ReadFirmwareOperationUpAsync(CommandId.ReadFirmwareOperation, None), "Invalid CRC");
+            Fails(await manager.GetCaptureDump(None), "Invalid CRC");
+            countId = ResponseId.AccReport;
+            Fails(await manager.GetAccReportAsync(None), "Invalid CRC");
+            manager.Link.Close();
+        }
+
+        [Fact]
         public void Bluetooth_control_and_ble_answers_parse_into_devices_and_services()
         {
             var paired = BluetoothControlInfo.Parse("PAIRED;AA:BB:CC:33:44:55,OBD dongle;AA:BB:CC:00:11:22,Headset\r").Value;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
+using UI.Core.Communication.ConnectionManagers;
 using UI.Core.Factory;
 using Xunit;
 
@@ -27,10 +28,26 @@ namespace Configurator.Tests.Jobs
             var file = Path.GetTempFileName();
             Assert.True((await Session.Executor.OnStoreConfigurationToFileAsyncCommand(file, None)).IsSuccess);
             Assert.Contains("10001;25", File.ReadAllLines(file));
+            var keyword = PropertyVault.Default.DynamicProperties[20107];
+            PropertyVault.Default.DynamicProperties.Remove(20107);
+            var withoutKeyword = await Session.Executor.OnStoreConfigurationToFileAsyncCommand(Path.GetTempFileName(), None);
+            PropertyVault.Default.DynamicProperties[20107] = keyword;
+            Assert.True(withoutKeyword.IsSuccess);
             await Session.ExecuteAsync("set 10001 30");
             await Session.ExecuteAsync("load " + file);
             Assert.Equal((ushort)25, Vault(10001));
             File.Delete(file);
+        }
+
+        [Fact]
+        public async Task Manager_writes_parameter_values_and_stores_them_and_a_refused_parameter_fails()
+        {
+            var manager = ConnectionManager.CreateBlueTooth();
+            Results.Ok(await manager.Connect(Sim.State.BluetoothAddress, None));
+            Results.Ok(await manager.StoreConfiguration(new Dictionary<int, object> { [10001] = 42 }, None));
+            Assert.Equal("42", Sim.State.Parameters.GetValueOrDefault(10001));
+            Results.Fails(await manager.WriteProperties(new Dictionary<int, object> { [99999] = 1 }, None), "SETPARAM_RESULT does not match");
+            manager.Link.Close();
         }
 
         [Fact]

@@ -35,6 +35,11 @@ namespace Configurator.Tests.Jobs
             Assert.Empty(vault.ResolveChanges().Value);
             Assert.True(min.UpdateValue("199"));
             Assert.Equal((ushort)199, vault.ResolveChanges().Value.Single(x => x.Key == 901).Value);
+
+            var low = vault.GenerateProperty(new UiControl { ParameterId = 904, ParameterType = "uint16", Max = 300, MinId = 906 });
+            var only = vault.GenerateProperty(new UiControl { ParameterId = 905, ParameterType = "uint16", Max = 300, MinId = 906, MaxId = 906 });
+            vault.GenerateProperty(new UiControl { ParameterId = 906, ParameterType = "uint16", Max = 300, Default = "20" });
+            Assert.Equal((false, true, false, true), (low.UpdateValue("19"), low.UpdateValue("21"), only.UpdateValue("21"), only.UpdateValue("20")));
         }
 
         [Fact]

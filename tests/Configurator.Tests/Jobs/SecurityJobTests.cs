@@ -1,4 +1,6 @@
 using System.Threading.Tasks;
+using log4net;
+using UI.Core.Communication.ConnectionManagers;
 using UI.Core.Conventions;
 using Xunit;
 
@@ -23,7 +25,10 @@ namespace Configurator.Tests.Jobs
             Assert.True((await e.ChangeKeyword("abc", "xyz", None)).IsSuccess);
             Assert.Equal(("xyz", "xyz"), (Sim.State.Keyword, Session.Device.Keyword));
 
+            var logs = LogManager.GetLogger(typeof(ConnectionManager)).Logger.Repository;
+            var threshold = logs.Threshold;
             Assert.True((await e.GetKeywordStatus(null, true, None)).Value.KeywordSet);
+            Assert.Equal(threshold, logs.Threshold);
             Assert.False((await e.RemoveKeyword(None)).Value.KeywordSet);
             Assert.Equal((null, null), (Sim.State.Keyword, Session.Device.Keyword));
         }

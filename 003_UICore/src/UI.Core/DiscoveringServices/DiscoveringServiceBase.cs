@@ -79,6 +79,10 @@ namespace UI.Core.DiscoveringServices
                         {
                             Log.Error("OnDiscoveringServiceStateChanged(...)", exception);
                         }
+                        finally
+                        {
+                            Interlocked.CompareExchange(ref _cancellationTokenSource, null, cancellationTokenSource);
+                        }
                     }
 
                     break;
@@ -161,7 +165,7 @@ namespace UI.Core.DiscoveringServices
                     await TaskEx.Delay(5000, cancellationToken).ConfigureAwait(false);
                 }
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 Log.Debug("Device scan was cancelled.");
             }

@@ -269,7 +269,7 @@ namespace UI.Core
                 configuration.ConfigurationPortationItems.Add(parameter);
             }
 
-            var keyword = currentParameterValues.Value.Single(x => x.Key == 20107);
+            var keyword = currentParameterValues.Value.SingleOrDefault(x => x.Key == 20107);
 
             if (_currentDevice.Initialized && 
                 _currentDevice.KeywordSupported &&

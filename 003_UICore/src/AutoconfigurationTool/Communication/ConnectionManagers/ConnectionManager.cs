@@ -29,6 +29,8 @@ namespace UI.Core.Communication.ConnectionManagers
                 var deleteCommand = _commandFactory
                     .CreateCommand(Enums.AdvancedCommand.CommandId.FileManage, parameters.ToBytes(), 0)
                     .ToResult("InvalidCommand");
+                if (deleteCommand.IsFailure)
+                    return deleteCommand;
 
                 Log.Info("Parsing ACK to delete request");
                 var result = await Link.WriteAsync((ICommand)deleteCommand.Value, cancellationToken)
@@ -89,8 +91,10 @@ namespace UI.Core.Communication.ConnectionManagers
             for (var i = 0; i < count; i++)
             {
                 var response = await AdvancedReadInternal(command, cancellationToken).ConfigureAwait(false);
-                if (response.IsSuccess)
-                    responses.Add(response.Value);
+                if (response.IsFailure)
+                    return Result.Fail<List<AdvancedResponse>>(response.Error);
+
+                responses.Add(response.Value);
             }
 
             return Result.Ok(responses);

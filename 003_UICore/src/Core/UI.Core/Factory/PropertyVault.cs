@@ -176,6 +176,12 @@ namespace UI.Core.Factory
             _dependencies.Clear();
         }
 
+        // Several properties may wait for the same parameter (or one for it as both its min and its max): each gets its value.
+        private void AddDependency(int parameterId, Action<dynamic> dependency)
+        {
+            _dependencies[parameterId] = _dependencies.TryGetValue(parameterId, out Action<dynamic> others) ? others + dependency : dependency;
+        }
+
         private ObjectDynamicProperty HandleObjectDynamicPropertyGeneration(UiControl uiControl)
         {
             ObjectDynamicProperty propertyToReturn = PropertyObjectCreator.CreateObjectDynamicProperty(uiControl);
@@ -207,10 +213,10 @@ namespace UI.Core.Factory
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
             if (uiControl.MinId != 0)
-                _dependencies.Add(uiControl.MinId, x => propertyToReturn.MinValue = x);
+                AddDependency(uiControl.MinId, x => propertyToReturn.MinValue = x);
 
             if (uiControl.MaxId != 0)
-                _dependencies.Add(uiControl.MaxId, x =>
+                AddDependency(uiControl.MaxId, x =>
                 {
                     var max = (byte) uiControl.Max;
                     propertyToReturn.MaxValue = max > 0 && max < x ? max : x;
@@ -228,10 +234,10 @@ namespace UI.Core.Factory
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
             if (uiControl.MinId != 0)
-                _dependencies.Add(uiControl.MinId, x => propertyToReturn.MinValue = x);
+                AddDependency(uiControl.MinId, x => propertyToReturn.MinValue = x);
 
             if (uiControl.MaxId != 0)
-                _dependencies.Add(uiControl.MaxId, x =>
+                AddDependency(uiControl.MaxId, x =>
                 {
                     var max = (short)uiControl.Max;
                     propertyToReturn.MaxValue = max > 0 && max < x ? max : x;
@@ -249,10 +255,10 @@ namespace UI.Core.Factory
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
             if (uiControl.MinId != 0)
-                _dependencies.Add(uiControl.MinId, x => propertyToReturn.MinValue = x);
+                AddDependency(uiControl.MinId, x => propertyToReturn.MinValue = x);
 
             if (uiControl.MaxId != 0)
-                _dependencies.Add(uiControl.MaxId, x =>
+                AddDependency(uiControl.MaxId, x =>
                 {
                     var max = (ushort)uiControl.Max;
                     propertyToReturn.MaxValue = max > 0 && max < x ? max : x;
@@ -270,10 +276,10 @@ namespace UI.Core.Factory
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
             if (uiControl.MinId != 0)
-                _dependencies.Add(uiControl.MinId, x => propertyToReturn.MinValue = x);
+                AddDependency(uiControl.MinId, x => propertyToReturn.MinValue = x);
 
             if (uiControl.MaxId != 0)
-                _dependencies.Add(uiControl.MaxId, x =>
+                AddDependency(uiControl.MaxId, x =>
                 {
                     var max = (int)uiControl.Max;
                     propertyToReturn.MaxValue = max > 0 && max < x ? max : x;
@@ -291,10 +297,10 @@ namespace UI.Core.Factory
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
             if (uiControl.MinId != 0)
-                _dependencies.Add(uiControl.MinId, x => propertyToReturn.MinValue = x);
+                AddDependency(uiControl.MinId, x => propertyToReturn.MinValue = x);
 
             if (uiControl.MaxId != 0)
-                _dependencies.Add(uiControl.MaxId, x =>
+                AddDependency(uiControl.MaxId, x =>
                 {
                     var max = (uint)uiControl.Max;
                     propertyToReturn.MaxValue = max > 0 && max < x ? max : x;
@@ -312,10 +318,10 @@ namespace UI.Core.Factory
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
             if (uiControl.MinId != 0)
-                _dependencies.Add(uiControl.MinId, x => propertyToReturn.MinValue = x);
+                AddDependency(uiControl.MinId, x => propertyToReturn.MinValue = x);
 
             if (uiControl.MaxId != 0)
-                _dependencies.Add(uiControl.MaxId, x =>
+                AddDependency(uiControl.MaxId, x =>
                 {
                     var max = (long)uiControl.Max;
                     propertyToReturn.MaxValue = max > 0 && max < x ? max : x;
@@ -333,10 +339,10 @@ namespace UI.Core.Factory
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
             if (uiControl.MinId != 0)
-                _dependencies.Add(uiControl.MinId, x => propertyToReturn.MinValue = x);
+                AddDependency(uiControl.MinId, x => propertyToReturn.MinValue = x);
 
             if (uiControl.MaxId != 0)
-                _dependencies.Add(uiControl.MaxId, x =>
+                AddDependency(uiControl.MaxId, x =>
                 {
                     var max = (ulong)uiControl.Max;
                     propertyToReturn.MaxValue = max > 0 && max < x ? max : x;
@@ -354,10 +360,10 @@ namespace UI.Core.Factory
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
             if (uiControl.MinId != 0)
-                _dependencies.Add(uiControl.MinId, x => propertyToReturn.MinValue = x);
+                AddDependency(uiControl.MinId, x => propertyToReturn.MinValue = x);
 
             if (uiControl.MaxId != 0)
-                _dependencies.Add(uiControl.MaxId, x => propertyToReturn.MaxValue = x);
+                AddDependency(uiControl.MaxId, x => propertyToReturn.MaxValue = x);
 
             Messenger.Instance.Register(propertyToReturn, x => x.Value, uiControl.ParameterId);
 
@@ -371,10 +377,10 @@ namespace UI.Core.Factory
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
             if (uiControl.MinId != 0)
-                _dependencies.Add(uiControl.MinId, x => propertyToReturn.MinValue = x);
+                AddDependency(uiControl.MinId, x => propertyToReturn.MinValue = x);
 
             if (uiControl.MaxId != 0)
-                _dependencies.Add(uiControl.MaxId, x => propertyToReturn.MaxValue = x);
+                AddDependency(uiControl.MaxId, x => propertyToReturn.MaxValue = x);
 
             Messenger.Instance.Register(propertyToReturn, x => x.Value, uiControl.ParameterId);
 

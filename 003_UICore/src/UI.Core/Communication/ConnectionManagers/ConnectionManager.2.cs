@@ -90,10 +90,13 @@ namespace UI.Core.Communication.ConnectionManagers {
             try {
                 foreach (SetParametersCommand command in GetSubCommands(propertyEntries)) {
                     var writeCommand = command;
-                    await Link.WriteAsync(writeCommand, cancellationToken)
+                    Result written = await Link.WriteAsync(writeCommand, cancellationToken)
                         .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Failed to get response", cancellationToken).ToResult("Failed to get response"))
                         .OnSuccess(result => ParseSetPropertiesResponse(writeCommand, result))
                         .ConfigureAwait(false);
+                    if (written.IsFailure) {
+                        return written;
+                    }
                 }
                 return await Link.WriteAsync(FinishParameterSetCommand.Default, cancellationToken)
                     .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Parameter write failed", cancellationToken).ToResult("Parameter write failed")).ConfigureAwait(false);

@@ -121,7 +121,10 @@ namespace UI.Core.Communication.ConnectionManagers
             await _semaphore.WaitAsync().ConfigureAwait(false);
             try
             {
-                await Link.WriteAsync(DisableLogCommand.Default, cancellationToken).ConfigureAwait(false);
+                Result written = await Link.WriteAsync(DisableLogCommand.Default, cancellationToken).ConfigureAwait(false);
+                if (written.IsFailure)
+                    return written;
+
                 return await ResultTimeoutExtension
                    .ExecuteWithTimeout(token => Link.ReadAsync(token, null), Timeout, "Log disable timeout", cancellationToken).ToResult("Not connected", Log)
                    .OnSuccess(() => Link.Close())

@@ -29,7 +29,9 @@ namespace UI.Core.Communication.ConnectionManagers
             {
                 var readStringBuilder = new StringBuilder();
 
-                await Link.WriteAsync(EnableLogCommand.Default, cancellationToken).ConfigureAwait(false);
+                var enabled = await Link.WriteAsync(EnableLogCommand.Default, cancellationToken).ConfigureAwait(false);
+                if (enabled.IsFailure)
+                    return Result.Fail<StringBuilder>(enabled.Error);
 
                 using (var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
                 {
@@ -53,9 +55,9 @@ namespace UI.Core.Communication.ConnectionManagers
                     }
                 }
 
-                await Link.WriteAsync(DisableLogCommand.Default).ConfigureAwait(false);
+                var disabled = await Link.WriteAsync(DisableLogCommand.Default).ConfigureAwait(false);
 
-                return Result.Ok(readStringBuilder);
+                return disabled.IsFailure ? Result.Fail<StringBuilder>(disabled.Error) : Result.Ok(readStringBuilder);
             }
             finally
             {
@@ -106,7 +108,11 @@ namespace UI.Core.Communication.ConnectionManagers
                 var responses = new List<AdvancedResponse>();
 
                 for (int i = 0; i < responsesCount.Value; i++)
-                    await AdvancedReadInternal(command.Value, cancellationToken).OnSuccess(response => responses.Add(response)).ConfigureAwait(false);
+                {
+                    var read = await AdvancedReadInternal(command.Value, cancellationToken).OnSuccess(response => responses.Add(response)).ConfigureAwait(false);
+                    if (read.IsFailure)
+                        return Result.Fail<List<AccResult>>(read.Error);
+                }
 
                 return new AccResultParser(responses).GetValue();
 

@@ -79,6 +79,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
                     if (i == retryCount - 1)
                     {
+                        Link.Close();
                         return Result.Failure(deviceInfo.Error);
                     }
 
@@ -199,7 +200,7 @@ namespace UI.Core.Communication.ConnectionManagers
                         await TaskEx.Delay(500, cancellationToken);
                     }
 
-                    _address = target;
+                    _address = target ?? Link.Address;
                     return Result.Success();
                 }
                 catch (OperationCanceledException)
@@ -267,7 +268,12 @@ namespace UI.Core.Communication.ConnectionManagers
                     try
                     {
                         await TaskEx.Delay(100, cancellationToken);
-                        await Link.WriteAsync(_commandFactory.NewAdvancedCommand(UI.Core.Conventions.AdvancedCommand.GetAmdProperties(id, j)), cancellationToken);
+                        Result written = await Link.WriteAsync(_commandFactory.NewAdvancedCommand(UI.Core.Conventions.AdvancedCommand.GetAmdProperties(id, j)), cancellationToken);
+                        if (written.IsFailure)
+                        {
+                            return Result.Failure<List<ResponseValue>>(written.Error);
+                        }
+
                         Result<Response> response = await Link.ReadAsync(cancellationToken).ExecuteWithTimeout(Timeout, "Response read Timed out", cancellationToken);
 
                         if (response.IsFailure)
@@ -322,9 +328,7 @@ namespace UI.Core.Communication.ConnectionManagers
             }
 
             await TaskEx.Delay(100, cancellationToken);
-            Result<Response> respons = await Link.WriteAsync(new ReadPropertiesCommand(propertyEntries.Keys.ToArray(), new byte[] { 0x32 }), cancellationToken).Snd(default(Response))
-                .OnSuccess(() => Link.ReadAsync(cancellationToken).ToResult("Response read"))
-                .OnSuccessTry(response => response.ToResult("Response read"));
+            Result respons = await WriteProperties(propertyEntries, cancellationToken);
 
             if (respons.IsFailure)
             {
@@ -449,6 +453,7 @@ namespace UI.Core.Communication.ConnectionManagers
         {
             using (await LockAsync(cancellationToken))
             {
+                Level threshold = Log.Logger.Repository.Threshold;
                 try
                 {
                     if (disableLog)
@@ -460,7 +465,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     {
                         if (target == null)
                         {
-                            Result<DeviceInfo> deviceInfo = Link.TryGetDeviceInfoFromLink(_address, Timeout, cancellationToken).Result;
+                            Result<DeviceInfo> deviceInfo = await Link.TryGetDeviceInfoFromLink(_address, Timeout, cancellationToken);
 
                             if (deviceInfo.IsSuccess && deviceInfo.Value != null)
                             {
@@ -481,6 +486,10 @@ namespace UI.Core.Communication.ConnectionManagers
                 catch (Exception ex)
                 {
                     return Result.Failure<KeywordInfo>(ex.Message);
+                }
+                finally
+                {
+                    Log.Logger.Repository.Threshold = threshold;
                 }
             }
         }
@@ -732,7 +741,7 @@ namespace UI.Core.Communication.ConnectionManagers
                         return Result.Failure($" Device returned <{errorMessage.Error ?? $"unidentified response {ackResponse.Id} was returned instead of {commandId}"}>");
                     }
 
-                    return Result.Failure(errorMessage.Error);
+                    return Result.Failure(errorMessage.Value);
                 }
 
                 return Result.Failure($"Invalid response received, received {ackResponse.RealId} was expected {commandId}");

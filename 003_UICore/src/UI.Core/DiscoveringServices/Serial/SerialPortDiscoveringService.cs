@@ -48,8 +48,10 @@ namespace UI.Core.DiscoveringServices.Serial
                         DefaultClassGuid, pattern.Replace("'", "\\'"));
 
                     using (var searcher = new ManagementObjectSearcher("root\\CIMV2", query))
+                    using (var objects = searcher.Get())
                     {
-                        foreach (var o in searcher.Get().Cast<ManagementObject>())
+                        foreach (var o in objects.Cast<ManagementObject>())
+                        using (o)
                         {
                             // Get Win32_PnPEntity.Caption property
                             // Example: "USB Serial Port (COM3)"

@@ -185,10 +185,15 @@ namespace UI.Core.Communication.ConnectionManagers
 
 				for (int i = 0; i < packetsToRead.Value; i++)
 				{
-					await AdvancedReadInternal(command.Value, cancellationToken)
+					var read = await AdvancedReadInternal(command.Value, cancellationToken)
 						.OnSuccess(response => Result.Ok(StatusDataResponse.GetValues(response)))
 						.OnSuccess(responseValues.AddRange)
 						.ConfigureAwait(false);
+
+					if (read.IsFailure)
+					{
+						return Result.Fail<List<ResponseValue>>(read.Error);
+					}
 				}
 
 				return Result.Ok(responseValues);

@@ -85,7 +85,10 @@ namespace UI.Core.Communication.ConnectionManagers
                     .ConfigureAwait(false);
 
                 if (disableLogResult.IsFailure)
+                {
+                    Link.Close();
                     return Result.Fail<string>("Failed to disable log");
+                }
 
                 var unlockCodeCommand = KeywordCommands.GetKeywordUnlockCommand.Default;
                 var result = await Link.WriteAsync(unlockCodeCommand, cancellationToken)

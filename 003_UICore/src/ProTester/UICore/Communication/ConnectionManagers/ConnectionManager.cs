@@ -89,6 +89,10 @@ namespace UI.Core.Communication.ConnectionManagers
 
                 var notification = notificationInfo.Value;
                 var uploadNotificationCommand = this._commandFactory.CreateCommand( CommandId.FileManagement, notification.CommandParameters.ToBytes() ).ToResult( "Invalid command" );
+                if ( uploadNotificationCommand.IsFailure )
+                {
+                    return Result.Fail<FileUploadInfo>( uploadNotificationCommand.Error );
+                }
 
                 ConnectionManager.Log.Info( "Parsing device ACK to certificate file uploading" );
                 var uploadInfo = await this.Link

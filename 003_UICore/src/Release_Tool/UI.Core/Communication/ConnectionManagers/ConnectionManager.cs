@@ -50,6 +50,8 @@ namespace UI.Core.Communication.ConnectionManagers
             try
             {
                 var command = _commandFactory.CreateCommand(AdvancedCommand.CommandId.BleServicesRead, address, 30000).ToResult("Invalid command");
+                if (command.IsFailure)
+                    return Result.Fail<List<ResponseValue>>(command.Error);
 
                 var expectedPackets = await Link.WriteAsync(command.Value, cancellationToken)
                     .OnSuccess(() => AdvancedReadInternal(command.Value, AdvancedCommand.ResponseId.Ack, cancellationToken))
@@ -64,13 +66,15 @@ namespace UI.Core.Communication.ConnectionManagers
                 var responseValues = new List<ResponseValue>();
                 for (var i = 0; i < expectedPackets.Value; i++)
                 {
-                    await AdvancedReadInternal(command.Value, cancellationToken)
+                    var read = await AdvancedReadInternal(command.Value, cancellationToken)
                         .OnSuccess(response =>
                         {
                             var parser = new BleServicesParser(response);
                             List<ResponseValue> values = parser.GetValue();
                             responseValues.AddRange(values);
                         }).ConfigureAwait(false);
+                    if (read.IsFailure)
+                        return Result.Fail<List<ResponseValue>>(read.Error);
                 }
 
                 return Result.Ok(responseValues);
@@ -101,10 +105,12 @@ namespace UI.Core.Communication.ConnectionManagers
                 var responseValues = new List<ResponseValue>();
                 for (var i = 0; i < expectedPackets.Value; i++)
                 {
-                    await AdvancedReadInternal(command.Value, cancellationToken)
+                    var read = await AdvancedReadInternal(command.Value, cancellationToken)
                         .OnSuccess(response => ParseBleServices(response))
                         .OnSuccess(values => responseValues.AddRange(values))
                         .ConfigureAwait(false);
+                    if (read.IsFailure)
+                        return Result.Fail<List<ResponseValue>>(read.Error);
                 }
 
                 return Result.Ok(responseValues);

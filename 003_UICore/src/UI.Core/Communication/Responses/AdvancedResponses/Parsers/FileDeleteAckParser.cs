@@ -13,6 +13,6 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
         public Result GetValue() =>
             _response.PayloadLength > 0 && _response.PayloadBytes[0] == 0
                 ? Result.Ok()
-                : Result.Fail($"Device did not delete the file: {Encoding.ASCII.GetString(_response.PayloadBytes, 1, System.Math.Max(0, _response.PayloadLength - 1))}");
+                : Result.Fail($"Device did not delete the file: {Encoding.ASCII.GetString(_response.PayloadBytes, System.Math.Min(1, _response.PayloadLength), System.Math.Max(0, _response.PayloadLength - 1))}");
     }
 }

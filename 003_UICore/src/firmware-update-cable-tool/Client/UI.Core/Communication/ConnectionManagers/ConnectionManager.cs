@@ -161,26 +161,26 @@ namespace UI.Core.Communication.ConnectionManagers
                 deleteCommand = new FileManagement(FileManagementCommand.DeleteFile,
                     new FileManagementParameter(FileManagementRequestParameter.RequestingPath,
                         FileManagementParameterValue<string>.Create(path)));
+
+                var result = _commandFactory.CreateCommand((ushort) AdvancedCommand.CommandId.FileManagementRequest,
+                        deleteCommand.ToBytes(), 0)
+                    .ToResult("Invalid command");
+
+                if (result.IsFailure)
+                {
+                    return Result.Fail(result.Error);
+                }
+
+                var deleteResult = await Link.WriteAsync(result.Value, cancellationToken).OnSuccess(() => AdvancedReadInternal(result.Value,
+                        (ushort) AdvancedCommand.ResponseId.FileManagementRequestResponse, cancellationToken))
+                    .ConfigureAwait(false);
+
+                return deleteResult.IsFailure ? deleteResult : new FileDeleteAckParser(deleteResult.Value).GetValue();
             }
             finally
             {
                 _semaphore.Release();
             }
-
-            var result = _commandFactory.CreateCommand((ushort) AdvancedCommand.CommandId.FileManagementRequest,
-                    deleteCommand.ToBytes(), 0)
-                .ToResult("Invalid command");
-
-            if (result.IsFailure)
-            {
-                return Result.Fail(result.Error);
-            }
-
-            var deleteResult = await Link.WriteAsync(result.Value, cancellationToken).OnSuccess(() => AdvancedReadInternal(result.Value,
-                    (ushort) AdvancedCommand.ResponseId.FileManagementRequestResponse, cancellationToken))
-                .ConfigureAwait(false);
-
-            return deleteResult.IsFailure ? deleteResult : new FileDeleteAckParser(deleteResult.Value).GetValue();
         }
     }
 }
