@@ -107,7 +107,7 @@ namespace Jalterex.FirmwareUpdater
                 return Tasks.FromResult(-1);
             }
 
-            ReadState state = new ReadState(this, _socket, cancellationToken);
+            ReadState state = new ReadState(this, cancellationToken);
 
             TaskToAsyncResult.Begin(_socket.ReceiveAsync(new ArraySegment<byte>(array, offset, count), SocketFlags.None, cancellationToken).AsTask(), ReadState.Callback, state);
 
@@ -282,7 +282,6 @@ namespace Jalterex.FirmwareUpdater
         private sealed class ReadState
         {
             private readonly BtPort _port;
-            private readonly Socket _socket;
             private CancellationTokenRegistration _registration;
             private readonly TaskCompletionSource<int> _completion = new TaskCompletionSource<int>();
 
@@ -291,10 +290,9 @@ namespace Jalterex.FirmwareUpdater
                 ((ReadState)x.AsyncState).OnCompleted(x);
             };
 
-            public ReadState(BtPort port, Socket socket, CancellationToken cancellationToken)
+            public ReadState(BtPort port, CancellationToken cancellationToken)
             {
                 _port = port;
-                _socket = socket;
 
                 if (cancellationToken.CanBeCanceled)
                 {

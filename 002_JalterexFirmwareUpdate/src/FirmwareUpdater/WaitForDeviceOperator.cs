@@ -11,10 +11,9 @@ namespace Jalterex.FirmwareUpdater
         // Waits until the port is there and a device answers on it (the given device: the one with its IMEI); null when none came in time; a cancelled wait throws.
         public static async Task<Device> WaitForDeviceAsync(IPort port, Device device, CancellationToken cancellationToken)
         {
-            using (var cancellation = TimeCancellation.FromMilliseconds(WaitTimeout))
-            using (var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token, cancellationToken))
+            using (var cancellation = TimeCancellation.FromMilliseconds(WaitTimeout, cancellationToken))
             {
-                var token = linked.Token;
+                var token = cancellation.Token;
                 while (!token.IsCancellationRequested)
                 {
                     try

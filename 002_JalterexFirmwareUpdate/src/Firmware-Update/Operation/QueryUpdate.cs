@@ -34,11 +34,10 @@ internal sealed class QueryUpdateOperation : Operation<QueryUpdateOperation.Resu
             return Result.Error;
         }
 
-        using var cancellation = TimeCancellation.FromMilliseconds(timeout > 0 ? timeout : 5000);
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token, cancellationToken);
+        using var cancellation = TimeCancellation.FromMilliseconds(timeout > 0 ? timeout : 5000, cancellationToken);
 
         var command = $".query_update:{_container.Version},{_container.DeviceId ?? 0},{_container.SpecId ?? 0}\r\n";
-        var match = await port.ExecuteAsync(command, Regex, linked.Token).ConfigureAwait(false);
+        var match = await port.ExecuteAsync(command, Regex, cancellation.Token).ConfigureAwait(false);
         if (match == null)
         {
             cancellationToken.ThrowIfCancellationRequested();
