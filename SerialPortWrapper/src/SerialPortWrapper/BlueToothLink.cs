@@ -37,10 +37,10 @@ namespace SerialPortWrapper
             cancellationToken);
         }
 
-        Result<BluetoothEndPoint> CreateEndPoint(string portName)
+        Result<BluetoothEndPoint> CreateEndPoint(string address)
         {
-            _log = LogManager.GetLogger($"Bluetooth link [{portName}]");
-            if (!BluetoothAddress.TryParse(portName, out BluetoothAddress addr))
+            _log = LogManager.GetLogger($"Bluetooth link [{address}]");
+            if (!BluetoothAddress.TryParse(address, out BluetoothAddress addr))
                 return Result.Fail<BluetoothEndPoint>("Invalid bluetooth address", _log);
 
             return Result.Ok(new BluetoothEndPoint(addr, BluetoothService.SerialPort));

@@ -9,24 +9,24 @@ namespace SerialPortWrapper
         private const long InfiniteTicks = -10000;
         private const int InitialBufferSize = 1024;
 
-        public static Task<byte[]> ReadUntilAsync(this ILink link, byte exepected, CancellationToken cancellationToken)
+        public static Task<byte[]> ReadUntilAsync(this ILink link, byte expected, CancellationToken cancellationToken)
         {
-            return ReadUntilAsyncImpl(link, x => Helpers.IndexOf(x.Item1, x.Item2, x.Item3, exepected) >= 0, new TimeSpan(InfiniteTicks), cancellationToken);
+            return ReadUntilAsyncImpl(link, x => Helpers.IndexOf(x.Item1, x.Item2, x.Item3, expected) >= 0, new TimeSpan(InfiniteTicks), cancellationToken);
         }
 
-        public static Task<byte[]> ReadUntilAsync(this ILink link, byte[] exepected, CancellationToken cancellationToken)
+        public static Task<byte[]> ReadUntilAsync(this ILink link, byte[] expected, CancellationToken cancellationToken)
         {
-            return ReadUntilAsyncImpl(link, x => Helpers.IndexOf(x.Item1, x.Item2, x.Item3, exepected) >= 0, new TimeSpan(InfiniteTicks), cancellationToken);
+            return ReadUntilAsyncImpl(link, x => Helpers.IndexOf(x.Item1, x.Item2, x.Item3, expected) >= 0, new TimeSpan(InfiniteTicks), cancellationToken);
         }
 
-        public static Task<byte[]> ReadUntilAsync(this ILink link, byte exepected, TimeSpan timeout, CancellationToken cancellationToken)
+        public static Task<byte[]> ReadUntilAsync(this ILink link, byte expected, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            return ReadUntilAsyncImpl(link, x => Helpers.IndexOf(x.Item1, x.Item2, x.Item3, exepected) >= 0, timeout, cancellationToken);
+            return ReadUntilAsyncImpl(link, x => Helpers.IndexOf(x.Item1, x.Item2, x.Item3, expected) >= 0, timeout, cancellationToken);
         }
 
-        public static Task<byte[]> ReadUntilAsync(this ILink link, byte[] exepected, TimeSpan timeout, CancellationToken cancellationToken)
+        public static Task<byte[]> ReadUntilAsync(this ILink link, byte[] expected, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            return ReadUntilAsyncImpl(link, x => Helpers.IndexOf(x.Item1, x.Item2, x.Item3, exepected) >= 0, timeout, cancellationToken);
+            return ReadUntilAsyncImpl(link, x => Helpers.IndexOf(x.Item1, x.Item2, x.Item3, expected) >= 0, timeout, cancellationToken);
         }
 
         public static Task<byte[]> ReadUntilAsync(this ILink link, Func<(byte[], int, int), bool> predicate, CancellationToken cancellationToken)

@@ -36,8 +36,7 @@ namespace SerialPortWrapper
                         break;
                     }
                     
-                    int localCount = count;
-                    count = localCount + await readTask.ConfigureAwait(false);
+                    count += await readTask.ConfigureAwait(false);
                 }
                 
                 catch (Exception ex)
@@ -92,8 +91,7 @@ namespace SerialPortWrapper
             var read = 0;
             while (!cancellationToken.IsCancellationRequested && read < count)
             {
-                var localRead = read;
-                read = localRead + await stream.ReadAsyncWithCancellation(buffer, offset + read, count - read, cancellationToken).ConfigureAwait(false);
+                read += await stream.ReadAsyncWithCancellation(buffer, offset + read, count - read, cancellationToken).ConfigureAwait(false);
             }
 
             return read;
