@@ -44,7 +44,7 @@ namespace Jalterex.FirmwareUpdater
                     return true;
                 }
 
-                await Tasks
+                await Task
                         .Delay(1000, cancellationToken)
                         .ConfigureAwait(false);
             }
@@ -55,7 +55,7 @@ namespace Jalterex.FirmwareUpdater
         protected override Task<bool> CloseImpl(CancellationToken cancellationToken)
         {
             Release(ref _client, ref _socket);
-            return Tasks.FromResult(true);
+            return Task.FromResult(true);
         }
 
         private void OnWriteCompleted(int written)
@@ -76,7 +76,7 @@ namespace Jalterex.FirmwareUpdater
         {
             if (!(_client?.Connected ?? false) || _socket == null)
             {
-                return Tasks.FromResult(false);
+                return Task.FromResult(false);
             }
 
             WriteState state = new WriteState(this, _socket, cancellationToken);
@@ -104,7 +104,7 @@ namespace Jalterex.FirmwareUpdater
         {
             if (!(_client?.Connected ?? false) || _socket == null)
             {
-                return Tasks.FromResult(-1);
+                return Task.FromResult(-1);
             }
 
             ReadState state = new ReadState(this, cancellationToken);

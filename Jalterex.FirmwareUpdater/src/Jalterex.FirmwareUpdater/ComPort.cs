@@ -20,7 +20,7 @@ namespace Jalterex.FirmwareUpdater
         protected override Task<bool> OpenImpl(CancellationToken cancellationToken)
         {
             if ((_port?.IsOpen ?? false) && _stream != null)
-                return Tasks.FromResult(true);
+                return Task.FromResult(true);
 
             Release(ref _port, ref _stream);
 
@@ -78,7 +78,7 @@ namespace Jalterex.FirmwareUpdater
         protected override Task<bool> CloseImpl(CancellationToken cancellationToken)
         {
             Release(ref _port, ref _stream);
-            return Tasks.FromResult(true);
+            return Task.FromResult(true);
         }
 
         private sealed class WriteState
@@ -149,7 +149,7 @@ namespace Jalterex.FirmwareUpdater
         protected override Task<bool> WriteImpl(byte[] array, int offset, int count, CancellationToken cancellationToken)
         {
             var stream = _stream;
-            if (stream == null) return Tasks.FromResult(false);
+            if (stream == null) return Task.FromResult(false);
 
             var state = new WriteState(this, stream, cancellationToken);
             stream.BeginWrite(array, offset, count, WriteState.Callback, state);
@@ -223,7 +223,7 @@ namespace Jalterex.FirmwareUpdater
         protected override Task<int> ReadImpl(byte[] array, int offset, int count, CancellationToken cancellationToken)
         {
             var stream = _stream;
-            if (stream == null) return Tasks.FromResult(-1);
+            if (stream == null) return Task.FromResult(-1);
 
             var state = new ReadState(this, stream, cancellationToken);
             stream.BeginRead(array, offset, count, ReadState.Callback, state);
@@ -251,7 +251,7 @@ namespace Jalterex.FirmwareUpdater
 
                 try
                 {
-                    await Tasks.Delay(10, cancellationToken).ConfigureAwait(false);
+                    await Task.Delay(10, cancellationToken).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
                 {
@@ -269,7 +269,7 @@ namespace Jalterex.FirmwareUpdater
             {
                 try
                 {
-                    await Tasks.Delay(1000, cancellationToken).ConfigureAwait(false);
+                    await Task.Delay(1000, cancellationToken).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
                 {

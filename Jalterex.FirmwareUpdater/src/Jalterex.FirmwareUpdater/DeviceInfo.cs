@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 /// <summary>
-/// Provides operation to read device type, name and IMEI.
+/// Provides operation to read device type, firmware version and IMEI.
 /// </summary>
 internal sealed class DeviceInfoOperation : Operation<Device>
 {
@@ -24,16 +24,16 @@ internal sealed class DeviceInfoOperation : Operation<Device>
     {
         using var cancellation = TimeCancellation.FromMilliseconds(timeout > 0 ? timeout : 5000, cancellationToken);
 
-        var (version, type, name) = await DetectVersion(port, cancellation).ConfigureAwait(false);
-        if (!version)
+        var (found, type, version) = await DetectVersion(port, cancellation).ConfigureAwait(false);
+        if (!found)
         {
             return Device.Empty;
         }
 
-        var (imei, imeiValue) = await DetectImei(port, cancellation).ConfigureAwait(false);
+        var (hasImei, imei) = await DetectImei(port, cancellation).ConfigureAwait(false);
 
-        return imei
-            ? Device.Create(type, imeiValue, name)
+        return hasImei
+            ? Device.Create(type, imei, version)
             : Device.Empty;
     }
 
@@ -46,7 +46,7 @@ internal sealed class DeviceInfoOperation : Operation<Device>
         };
     }
 
-    private static Task<(bool Value, DeviceType Type, string? Name)> DetectVersion(IPort handler, TimeCancellation cancellation)
+    private static Task<(bool Value, DeviceType Type, string? Version)> DetectVersion(IPort handler, TimeCancellation cancellation)
     {
         return handler.DeviceType switch
         {

@@ -43,7 +43,7 @@ internal sealed class EnterBootModeOperation : Operation<EnterBootModeOperation.
     {
         for (var i = 0; i < _retryCount; i++)
         {
-            await Tasks.Delay(200, cancellationToken).ConfigureAwait(false);
+            await Task.Delay(200, cancellationToken).ConfigureAwait(false);
             if (!await PortOpenAsync.OpenAsync(port, cancellationToken).ConfigureAwait(false))
             {
                 return Result.Error;
@@ -54,11 +54,11 @@ internal sealed class EnterBootModeOperation : Operation<EnterBootModeOperation.
                 continue;
             }
 
-            await Tasks.Delay(200, cancellationToken).ConfigureAwait(false);
+            await Task.Delay(200, cancellationToken).ConfigureAwait(false);
 
             if (port.DeviceType == DeviceType.TM)
             {
-                await Tasks.Delay(10000, cancellationToken).ConfigureAwait(false);
+                await Task.Delay(10000, cancellationToken).ConfigureAwait(false);
             }
             else if (port.DeviceType == DeviceType.FMB)
             {
@@ -90,7 +90,7 @@ internal sealed class EnterBootModeOperation : Operation<EnterBootModeOperation.
                     // Devices starting the local bootloader require port to reopen after receiving the command
 
                     await PortCloseAsync.CloseAsync(port, cancellationToken).ConfigureAwait(false);
-                    await Tasks.Delay(10000, cancellationToken).ConfigureAwait(false);
+                    await Task.Delay(10000, cancellationToken).ConfigureAwait(false);
                     await PortOpenAsync.OpenAsync(port, cancellationToken).ConfigureAwait(false);
                     break;
                 }
@@ -98,7 +98,7 @@ internal sealed class EnterBootModeOperation : Operation<EnterBootModeOperation.
             else
             {
                 await PortCloseAsync.CloseAsync(port, cancellationToken).ConfigureAwait(false);
-                await Tasks.Delay(10000, cancellationToken).ConfigureAwait(false);
+                await Task.Delay(10000, cancellationToken).ConfigureAwait(false);
                 await PortOpenAsync.OpenAsync(port, cancellationToken).ConfigureAwait(false);
             }
 

@@ -34,7 +34,7 @@ namespace Jalterex.FirmwareUpdater
         private Task<bool> TryCreatePackets(IPort handler, CancellationToken cancellationToken)
         {
             _packets = null; // Clearing is important when executing operation multiple times.
-            return _events.Execute(FlashOperationState.CreatePackets, x => Tasks.FromResult(x.Item1.CreatePackets(x.Item2)), (this, handler));
+            return _events.Execute(FlashOperationState.CreatePackets, x => Task.FromResult(x.Item1.CreatePackets(x.Item2)), (this, handler));
         }
 
         private bool CreatePackets(IPort handler)
@@ -125,7 +125,7 @@ namespace Jalterex.FirmwareUpdater
             {
                 try
                 {
-                    await Tasks.Delay(5000, x.CancellationToken).ConfigureAwait(false);
+                    await Task.Delay(5000, x.CancellationToken).ConfigureAwait(false);
 
                     var arrived = await WaitForDeviceOperator.WaitForDeviceAsync(x.Port, x.Device, x.CancellationToken).ConfigureAwait(false);
                     return arrived != null;

@@ -170,7 +170,7 @@ namespace Jalterex.FirmwareUpdater
                     cancellationToken = linkedCancellationTokenSource.Token;
                 }
 
-                Log.InfoFormat("Writing {0} bytes:\n{1}", count, array.Pritify(offset, count));
+                Log.InfoFormat("Writing {0} bytes:\n{1}", count, array.Prettify(offset, count));
                 var result = await WriteImpl(array, offset, count, cancellationToken).ConfigureAwait(false);
                 if (result)
                 {
@@ -227,7 +227,7 @@ namespace Jalterex.FirmwareUpdater
                 var result = await ReadImpl(array, offset, count, cancellationToken).ConfigureAwait(false);
                 if (result > 0)
                 {
-                    Log.InfoFormat("Read {0} bytes:\n{1}", result, array.Pritify(offset, result));
+                    Log.InfoFormat("Read {0} bytes:\n{1}", result, array.Prettify(offset, result));
                 }
                 else
                 {

@@ -26,7 +26,7 @@ namespace Jalterex.FirmwareUpdater
                         }
 
                         await port.CloseAsync(CancellationToken.None).ConfigureAwait(false);
-                        await Tasks.Delay(1000, token).ConfigureAwait(false);
+                        await Task.Delay(1000, token).ConfigureAwait(false);
                     }
                     catch (OperationCanceledException)
                     {

@@ -2,9 +2,9 @@ using System;
 
 namespace Jalterex.FirmwareUpdater
 {
-    internal static class ByteArrayPritify
+    internal static class ByteArrayPrettify
     {
-        public static string Pritify(this byte[] array, int offset, int count) =>
+        public static string Prettify(this byte[] array, int offset, int count) =>
             BitConverter.ToString(array, offset, count).Replace('-', ' ');
     }
 }
