@@ -22,7 +22,7 @@ using UI.Core.Helpers.Writers;
 
 namespace Configurator
 {
-    /// <summary>What the missing windows did: sets the configurator's classes going and runs typed commands, one a line.</summary>
+    /// <summary>Sets the configurator's classes going, as the windows did, and runs typed commands, one a line.</summary>
     public sealed class Session : IDisposable
     {
         private readonly TextWriter _output;
@@ -51,7 +51,7 @@ namespace Configurator
 
         public void StartDiscovery()
         {
-            SerialPortDiscoveringServiceBase.Default.Initialize();
+            SerialPortDiscoveringService.Default.Initialize();
             _discovering = true;
             Messenger.Instance.Send(DiscoveringServiceStateEventArgs.Run);
         }

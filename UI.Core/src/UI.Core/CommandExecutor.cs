@@ -101,17 +101,17 @@ namespace UI.Core
                 }
             }
 
-            var c = Type(connectionType);
+            var type = Type(connectionType);
 
             if (initialized)
             {
                 if (!device.Initialized)
                     return Result.Fail<IConnectionManager>("Device not connected");
-                if (device.ConnectionType != c)
+                if (device.ConnectionType != type)
                     return Result.Fail<IConnectionManager>("Invalid connection");
             }
 
-            var manager = Get(c);
+            var manager = Get(type);
             if (manager == null)
                 return Result.Fail<IConnectionManager>("Invalid connection");
 
@@ -268,8 +268,6 @@ namespace UI.Core
 
                 configuration.ConfigurationPortationItems.Add(parameter);
             }
-
-            var keyword = currentParameterValues.Value.SingleOrDefault(x => x.Key == 20107);
 
             if (_currentDevice.Initialized && 
                 _currentDevice.KeywordSupported &&
@@ -630,7 +628,7 @@ namespace UI.Core
         public async Task<Result<byte[]>> GetSenorsIds(SensorType sensorType, CancellationToken cancellationToken)
         {
             return await ConnectionManager(true)
-                .OnSuccess(x => x.GetSenorsIds(sensorType, LinkCancellationToken(cancellationToken).Token))
+                .OnSuccess(x => x.GetSensorIds(sensorType, LinkCancellationToken(cancellationToken).Token))
                 .ConfigureAwait(false);
         }
 

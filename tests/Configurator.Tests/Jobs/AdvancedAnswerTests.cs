@@ -119,10 +119,10 @@ namespace Configurator.Tests.Jobs
             Assert.Equal(bytes, download.FileBytes);
             Assert.Equal(bytes.Skip(512).Take(512), chunk.Data);
             var partial = new DownloadItem((uint)bytes.Length, 3, AdvancedCommand.Crc16(bytes, 0, bytes.Length));
-            partial.AddChunck(new DownloadChunk(3, bytes.Skip(1024).ToArray()));
-            partial.AddChunck(new DownloadChunk(1, bytes.Take(512).ToArray()));
+            partial.AddChunk(new DownloadChunk(3, bytes.Skip(1024).ToArray()));
+            partial.AddChunk(new DownloadChunk(1, bytes.Take(512).ToArray()));
             Assert.False(partial.IsValid);
-            partial.AddChunck(chunk);
+            partial.AddChunk(chunk);
             Assert.True(partial.IsValid);
         }
     }

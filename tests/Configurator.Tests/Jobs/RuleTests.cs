@@ -50,8 +50,8 @@ namespace Configurator.Tests.Jobs
             Assert.Null(ReadConfigurationResponse.GetResponseValues(Answer("<DEFAULT_CFG_END>\r")));
 
             byte[] page = { 0x12, 0, 0, 0, 0, 0, 0, 1, 0x01, 0x81, 0, 12, 10, 1, 0x27, 0x11, 2, (byte)'2', (byte)'5', 0x27, 0x12, 5, (byte)'9', 0xAB, 0xCD };
-            Assert.Equal(new[] { "10001=25" }, of.getResponseId(-1, 10, page, 0).Select(x => $"{x.Key}={x.Value}"));
-            Assert.Empty(of.getResponseId(-1, 11, page, 0));
+            Assert.Equal(new[] { "10001=25" }, AmdPageResponse.GetResponseValues(-1, 10, page, 0).Select(x => $"{x.Key}={x.Value}"));
+            Assert.Empty(AmdPageResponse.GetResponseValues(-1, 11, page, 0));
             Assert.Equal(new byte[] { 2, 1, 10, 0, 0, 1, 2 }, Amd.RemoveBrec(new byte[] { 2, 1, 10, 0, 0, 1, 2, 99 }));
 
             var commands = SetParametersCommand.Create(Enumerable.Range(10000, 40).Select(x => new SetParameter(x, 1.5))).ToList();

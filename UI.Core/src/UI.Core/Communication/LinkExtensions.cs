@@ -3,13 +3,14 @@ using System.Threading.Tasks;
 using Jalterex.Functional;
 using SerialPortWrapper;
 using UI.Core.Communication.Commands;
+using UI.Core.Helpers;
 
 namespace UI.Core.Communication
 {
     public static class LinkExtensions
     {
         public static Task<Result<Response>> ReadSimPin(this ILink link, CancellationToken cancellationToken) =>
-            link.ReadAsync(cancellationToken, new byte[] { 13 }).ToResult("No SIM operation answer");
+            link.ReadAsync(cancellationToken, new[] { AsciiCharacter.CarriageReturn }).ToResult("No SIM operation answer");
 
         // Opens the target, asks for its info and closes it again.
         public static async Task<Result<DeviceInfo>> TryGetDeviceInfoFromLink(this ILink link, string target, int timeout, CancellationToken cancellationToken)

@@ -10,34 +10,34 @@ namespace UI.Core.Factory
     {
         public static ObjectDynamicProperty CreateObjectDynamicProperty(UiControl c) => Init(new ObjectDynamicProperty(), c);
 
-        public static StringDynamicProperty CreateteStringDynamicProperty(UiControl c) =>
+        public static StringDynamicProperty CreateStringDynamicProperty(UiControl c) =>
             Init(new StringDynamicProperty((int)Math.Clamp(c.Min, 0, int.MaxValue), (int)Math.Clamp(c.Max, 0, int.MaxValue)), c);
 
-        public static ByteDynamicProperty CreateteByteDynamicProperty(UiControl c) =>
+        public static ByteDynamicProperty CreateByteDynamicProperty(UiControl c) =>
             Init(new ByteDynamicProperty(Start<byte>(c), 1, Limit<byte>(c.Min), Limit<byte>(c.Max)), c);
 
-        public static Int16DynamicProperty CreateteInt16DynamicProperty(UiControl c) =>
+        public static Int16DynamicProperty CreateInt16DynamicProperty(UiControl c) =>
             Init(new Int16DynamicProperty(Start<short>(c), 1, Limit<short>(c.Min), Limit<short>(c.Max)), c);
 
-        public static UInt16DynamicProperty CreateteUInt16DynamicProperty(UiControl c) =>
+        public static UInt16DynamicProperty CreateUInt16DynamicProperty(UiControl c) =>
             Init(new UInt16DynamicProperty(Start<ushort>(c), 1, Limit<ushort>(c.Min), Limit<ushort>(c.Max)), c);
 
-        public static Int32DynamicProperty CreateteInt32DynamicProperty(UiControl c) =>
+        public static Int32DynamicProperty CreateInt32DynamicProperty(UiControl c) =>
             Init(new Int32DynamicProperty(Start<int>(c), 1, Limit<int>(c.Min), Limit<int>(c.Max)), c);
 
-        public static UInt32DynamicProperty CreateteUInt32DynamicProperty(UiControl c) =>
+        public static UInt32DynamicProperty CreateUInt32DynamicProperty(UiControl c) =>
             Init(new UInt32DynamicProperty(Start<uint>(c), 1, Limit<uint>(c.Min), Limit<uint>(c.Max)), c);
 
-        public static Int64DynamicProperty CreateteInt64DynamicProperty(UiControl c) =>
+        public static Int64DynamicProperty CreateInt64DynamicProperty(UiControl c) =>
             Init(new Int64DynamicProperty(Start<long>(c), 1, Limit<long>(c.Min), Limit<long>(c.Max)), c);
 
-        public static UInt64DynamicProperty CreateteUInt64DynamicProperty(UiControl c) =>
+        public static UInt64DynamicProperty CreateUInt64DynamicProperty(UiControl c) =>
             Init(new UInt64DynamicProperty(Start<ulong>(c), 1, Limit<ulong>(c.Min), Limit<ulong>(c.Max)), c);
 
-        public static FloatDynamicProperty CreateteFloatDynamicProperty(UiControl c) =>
+        public static FloatDynamicProperty CreateFloatDynamicProperty(UiControl c) =>
             Init(new FloatDynamicProperty(Start<float>(c), 1, Limit<float>(c.Min), Limit<float>(c.Max)), c);
 
-        public static DoubleDynamicProperty CreateteDoubleynamicProperty(UiControl c) =>
+        public static DoubleDynamicProperty CreateDoubleDynamicProperty(UiControl c) =>
             Init(new DoubleDynamicProperty(Start<double>(c), 1, c.Min, c.Max), c);
 
         private static T Limit<T>(double value) where T : INumber<T> => T.CreateSaturating(value);

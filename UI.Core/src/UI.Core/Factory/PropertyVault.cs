@@ -19,7 +19,7 @@ namespace UI.Core.Factory
     {
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         
-        #region Consturctors
+        #region Constructors
 
         private static readonly object Lock = new object();
         private static PropertyVault _default;
@@ -153,14 +153,14 @@ namespace UI.Core.Factory
                 List<int> parameterIds = new List<int>();
                 foreach (KeyValuePair<int, Action<dynamic>> dependency in _dependencies)
                 {
-                    DynamicPropertyBase c = DynamicProperties[dependency.Key] as DynamicPropertyBase;
+                    DynamicPropertyBase property = DynamicProperties[dependency.Key] as DynamicPropertyBase;
 
-                    if (c == null)
+                    if (property == null)
                     {
                         continue;
                     }
 
-                    c.AddDependency(dependency.Value);
+                    property.AddDependency(dependency.Value);
                     parameterIds.Add(dependency.Key);
                 }
 
@@ -194,7 +194,7 @@ namespace UI.Core.Factory
 
         private StringDynamicProperty HandleStringDynamicPropertyGeneration(UiControl uiControl)
         {
-            StringDynamicProperty propertyToReturn = PropertyObjectCreator.CreateteStringDynamicProperty(uiControl);
+            StringDynamicProperty propertyToReturn = PropertyObjectCreator.CreateStringDynamicProperty(uiControl);
 
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
@@ -208,7 +208,7 @@ namespace UI.Core.Factory
 
         private ByteDynamicProperty HandleByteDynamicPropertyGeneration(UiControl uiControl)
         {
-            ByteDynamicProperty propertyToReturn = PropertyObjectCreator.CreateteByteDynamicProperty(uiControl);
+            ByteDynamicProperty propertyToReturn = PropertyObjectCreator.CreateByteDynamicProperty(uiControl);
 
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
@@ -229,7 +229,7 @@ namespace UI.Core.Factory
 
         private Int16DynamicProperty HandleInt16DynamicPropertyGeneration(UiControl uiControl)
         {
-            Int16DynamicProperty propertyToReturn = PropertyObjectCreator.CreateteInt16DynamicProperty(uiControl);
+            Int16DynamicProperty propertyToReturn = PropertyObjectCreator.CreateInt16DynamicProperty(uiControl);
 
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
@@ -250,7 +250,7 @@ namespace UI.Core.Factory
 
         private UInt16DynamicProperty HandleUInt16DynamicPropertyGeneration(UiControl uiControl)
         {
-            UInt16DynamicProperty propertyToReturn = PropertyObjectCreator.CreateteUInt16DynamicProperty(uiControl);
+            UInt16DynamicProperty propertyToReturn = PropertyObjectCreator.CreateUInt16DynamicProperty(uiControl);
 
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
@@ -271,7 +271,7 @@ namespace UI.Core.Factory
 
         private Int32DynamicProperty HandleInt32DynamicPropertyGeneration(UiControl uiControl)
         {
-            Int32DynamicProperty propertyToReturn = PropertyObjectCreator.CreateteInt32DynamicProperty(uiControl);
+            Int32DynamicProperty propertyToReturn = PropertyObjectCreator.CreateInt32DynamicProperty(uiControl);
 
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
@@ -292,7 +292,7 @@ namespace UI.Core.Factory
 
         private UInt32DynamicProperty HandleUInt32DynamicPropertyGeneration(UiControl uiControl)
         {
-            UInt32DynamicProperty propertyToReturn = PropertyObjectCreator.CreateteUInt32DynamicProperty(uiControl);
+            UInt32DynamicProperty propertyToReturn = PropertyObjectCreator.CreateUInt32DynamicProperty(uiControl);
 
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
@@ -313,7 +313,7 @@ namespace UI.Core.Factory
 
         private Int64DynamicProperty HandleInt64DynamicPropertyGeneration(UiControl uiControl)
         {
-            Int64DynamicProperty propertyToReturn = PropertyObjectCreator.CreateteInt64DynamicProperty(uiControl);
+            Int64DynamicProperty propertyToReturn = PropertyObjectCreator.CreateInt64DynamicProperty(uiControl);
 
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
@@ -334,7 +334,7 @@ namespace UI.Core.Factory
 
         private UInt64DynamicProperty HandleUInt64DynamicPropertyGeneration(UiControl uiControl)
         {
-            UInt64DynamicProperty propertyToReturn = PropertyObjectCreator.CreateteUInt64DynamicProperty(uiControl);
+            UInt64DynamicProperty propertyToReturn = PropertyObjectCreator.CreateUInt64DynamicProperty(uiControl);
 
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
@@ -355,7 +355,7 @@ namespace UI.Core.Factory
 
         private FloatDynamicProperty HandleFloatDynamicPropertyGeneration(UiControl uiControl)
         {
-            FloatDynamicProperty propertyToReturn = PropertyObjectCreator.CreateteFloatDynamicProperty(uiControl);
+            FloatDynamicProperty propertyToReturn = PropertyObjectCreator.CreateFloatDynamicProperty(uiControl);
 
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 
@@ -372,7 +372,7 @@ namespace UI.Core.Factory
 
         private DoubleDynamicProperty HandleDoubleDynamicPropertyGeneration(UiControl uiControl)
         {
-            DoubleDynamicProperty propertyToReturn = PropertyObjectCreator.CreateteDoubleynamicProperty(uiControl);
+            DoubleDynamicProperty propertyToReturn = PropertyObjectCreator.CreateDoubleDynamicProperty(uiControl);
 
             DynamicProperties.Add(uiControl.ParameterId, propertyToReturn);
 

@@ -7,7 +7,7 @@ namespace UI.Core.Helpers
 {
     // Answer to ReadPropertiesCommand: <N> <group id> x N <2 reserved bytes, 0> <page count> x N, any tail ignored.
     // Group g holds the parameters g*1000 .. g*1000+999; each page is read with the advanced command built from
-    // Conventions.AdvancedCommand.GetAmdProperties(group, page) and answers as Responses.of describes.
+    // Conventions.AdvancedCommand.GetAmdProperties(group, page) and answers as Responses.AmdPageResponse describes.
     public static class Amd
     {
         public static byte[] GenerateConfigurationIdsSet() => Enumerable.Range(0, 66).Select(x => (byte)x).ToArray();

@@ -5,6 +5,7 @@ using SerialPortWrapper;
 using Jalterex.Functional;
 using UI.Core.Communication.Commands.BluetoothControlCommands;
 using UI.Core.Communication.Interfaces;
+using UI.Core.Helpers;
 
 namespace UI.Core.Communication.ConnectionManagers
 {
@@ -18,12 +19,11 @@ namespace UI.Core.Communication.ConnectionManagers
             try
             {
                 var command = BluetoothControlCommand.Create(BtCtrl.GetPaired);
-                var result = await Link.WriteAsync(command, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken)
+                return await Link.WriteAsync(command, cancellationToken)
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken)
                         .ToResult("Failed to control bluetooth"))
                     .OnSuccess(response => GetBluetoothControlInfo(response))
                     .ToResult("Failed to get response").ConfigureAwait(false);
-                return result;
             }
             finally
             {
@@ -37,12 +37,11 @@ namespace UI.Core.Communication.ConnectionManagers
             try
             {
                 var command = BluetoothControlCommand.Create(BtPair.StartPairingByAddress, address);
-                var result = await Link.WriteAsync(command, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken)
+                return await Link.WriteAsync(command, cancellationToken)
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken)
                         .ToResult("Failed to control bluetooth"))
                     .OnSuccess(response => GetBluetoothControlInfo(response))
                     .ToResult("Failed to get response").ConfigureAwait(false);
-                return result;
             }
             finally
             {
@@ -56,12 +55,11 @@ namespace UI.Core.Communication.ConnectionManagers
             try
             {
                 var command = BluetoothControlCommand.Create(BtPair.GetPairingStatus);
-                var result = await Link.WriteAsync(command, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken)
+                return await Link.WriteAsync(command, cancellationToken)
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken)
                         .ToResult("Failed to control bluetooth"))
                     .OnSuccess(response => GetBluetoothControlInfo(response))
                     .ToResult("Failed to get response").ConfigureAwait(false);
-                return result;
             }
             finally
             {
@@ -76,12 +74,11 @@ namespace UI.Core.Communication.ConnectionManagers
             try
             {
                 var command = BluetoothControlCommand.Create(BtPair.EnterPin, pin);
-                var result = await Link.WriteAsync(command, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken)
+                return await Link.WriteAsync(command, cancellationToken)
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken)
                         .ToResult("Failed to control bluetooth"))
                     .OnSuccess(response => GetBluetoothControlInfo(response))
                     .ToResult("Failed to get response").ConfigureAwait(false);
-                return result;
             }
             finally
             {
@@ -95,12 +92,11 @@ namespace UI.Core.Communication.ConnectionManagers
             try
             {
                 var command = BluetoothControlCommand.Create(BtCtrl.ClearAllPaired);
-                var result = await Link.WriteAsync(command, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken)
+                return await Link.WriteAsync(command, cancellationToken)
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken)
                         .ToResult("Failed to control bluetooth"))
                     .OnSuccess(response => GetBluetoothControlInfo(response))
                     .ToResult("Failed to get response").ConfigureAwait(false);
-                return result;
             }
             finally
             {

@@ -6,6 +6,7 @@ using UI.Core.Communication.Commands;
 using UI.Core.Communication.Commands.BluetoothControlCommands;
 using UI.Core.Communication.Interfaces;
 using SerialPortWrapper;
+using UI.Core.Helpers;
 
 namespace UI.Core.Communication.ConnectionManagers {
     public sealed partial class ConnectionManager : IConnectionManager
@@ -16,7 +17,7 @@ namespace UI.Core.Communication.ConnectionManagers {
             try
             {
                 return await Link.WriteAsync(BluetoothControlCommand.Create(BtScan.GetScanState), cancellationToken)
-                           .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { (byte)0x0D }),
+                           .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }),
                                                 Timeout, "Timeout", cancellationToken)
                                             .ToResult("Failed to control bluetooth"))
                            .OnSuccess(response => GetBluetoothControlInfo(response))
@@ -35,7 +36,7 @@ namespace UI.Core.Communication.ConnectionManagers {
             try
             {
                 return await Link.WriteAsync(BluetoothControlCommand.Create(BtScan.StartScan), cancellationToken)
-                           .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { (byte)0x0D }),
+                           .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }),
                                                 Timeout, "Timeout", cancellationToken)
                                             .ToResult("Failed to control bluetooth"))
                            .OnSuccess(response => GetBluetoothControlInfo(response))
@@ -54,7 +55,7 @@ namespace UI.Core.Communication.ConnectionManagers {
             try
             {
                 return await Link.WriteAsync(BluetoothControlCommand.Create(BtScan.StopScan), cancellationToken)
-                           .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { (byte)0x0D }),
+                           .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }),
                                                 Timeout, "Timeout", cancellationToken)
                                             .ToResult("Failed to control bluetooth"))
                            .OnSuccess(response => GetBluetoothControlInfo(response))
@@ -73,7 +74,7 @@ namespace UI.Core.Communication.ConnectionManagers {
             try
             {
                 return await Link.WriteAsync(BluetoothControlCommand.Create(BtScan.EnableDiscoverable, "255"), cancellationToken)
-                           .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { (byte)0x0D }),
+                           .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }),
                                                 Timeout, "Timeout", cancellationToken)
                                             .ToResult("Failed to control bluetooth"))
                            .OnSuccess(response => GetBluetoothControlInfo(response))
@@ -92,7 +93,7 @@ namespace UI.Core.Communication.ConnectionManagers {
             try
             {
                return await Link.WriteAsync(BluetoothControlCommand.Create(BtCtrl.GetDiscovered), cancellationToken)
-                           .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { (byte)0x0D }),
+                           .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }),
                                                 Timeout, "Timeout", cancellationToken)
                                             .ToResult("Failed to control bluetooth"))
                            .OnSuccess(response => GetBluetoothControlInfo(response))

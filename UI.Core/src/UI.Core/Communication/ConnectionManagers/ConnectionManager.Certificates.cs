@@ -53,7 +53,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     var fileName = await this.Link
                         .WriteAsync( downloadCommand.Value, cancellationToken )
                         .OnSuccess( () => this.AdvancedReadInternal( downloadCommand.Value, ResponseId.FileManagementAck, cancellationToken ) )
-                        .OnSuccess( response => new CertificateExistanceInDeviceParser( response ).GetValue() )
+                        .OnSuccess( response => new CertificateExistenceInDeviceParser( response ).GetValue() )
                         .ConfigureAwait( false );
 
                     if ( fileName.IsFailure )
@@ -126,13 +126,13 @@ namespace UI.Core.Communication.ConnectionManagers
                     return Result.Fail( "Certificates uploading was cancelled" );
                 }
 
-                var packetNumberSwaped = IPAddress.HostToNetworkOrder( packetNumber );
+                var packetNumberSwapped = IPAddress.HostToNetworkOrder( packetNumber );
                 Messenger.Instance.Send( new CertificateUploadingChunkEventArgs( packetNumber, ( int )uploadInfo.ExpectedDataPackets ) );
 
                 if ( packetNumber != uploadInfo.ExpectedDataPackets && packetNumber != expectedAck )
                 {
                     var bytesToTake = ConnectionManager.DetermineBytesToTake( fileBytes.Length, offset, uploadInfo.PayloadChunkSize );
-                    var uploadResult = await this.SendPacketToDevice( packetNumberSwaped,
+                    var uploadResult = await this.SendPacketToDevice( packetNumberSwapped,
                                                                       fileBytes.Skip( offset ).Take( bytesToTake ).ToArray(),
                                                                       cancellationToken ).ConfigureAwait( false );
 
@@ -145,7 +145,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     continue;
                 }
 
-                var ackResult = await this.HandleUploadingAck( fileBytes, uploadInfo, packetNumberSwaped, offset, cancellationToken ).ConfigureAwait( false );
+                var ackResult = await this.HandleUploadingAck( fileBytes, uploadInfo, packetNumberSwapped, offset, cancellationToken ).ConfigureAwait( false );
                 if ( ackResult.IsFailure )
                 {
                     return ackResult;

@@ -29,14 +29,12 @@ namespace UI.Core.Communication.ConnectionManagers
 
         public async Task<Result> ConnectDeviceAsync(CancellationToken cancellationToken)
         {
-            Result result = await Link.WriteAsync(ConnectCommand.Default, cancellationToken)
+            return await Link.WriteAsync(ConnectCommand.Default, cancellationToken)
                 .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(t => Link.ReadAsync(t, Encoding.ASCII.GetBytes("<CFG_CONNECT>\r")), Timeout, "Connect command timeout", cancellationToken).ToResult("Failed to get connect response", Log))
                 .Ensure(
                     x => x.Text.Contains("<CFG_CONNECT>\r"), 
                     "While connecting to device, response to 'cfg_connect' was unexpected")
                 .ConfigureAwait(false);
-
-            return result;
         }
 
         public async Task<Result<DeviceInfo>> GetDeviceInfoAsync(CancellationToken cancellationToken)

@@ -55,7 +55,7 @@ namespace UI.Core.Communication.ConnectionManagers
             if (!shouldReceiveAdditionalResponses)
             {
                 return await Link.WriteAsync(downloadCommand, cancellationToken)
-                    .OnSuccess(() => AdvancedReadInternal(downloadCommand, (ushort) AdvancedCommand.ResponseId.FileManagementRequestResponse, cancellationToken))
+                    .OnSuccess(() => AdvancedReadInternal(downloadCommand, AdvancedCommand.ResponseId.FileManagementRequestResponse, cancellationToken))
                     .OnSuccess(response => new FileDownloadAckParser(response).GetValue())
                     .ConfigureAwait(false);
             }
@@ -86,7 +86,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
             try
             {
-                var result = _commandFactory.CreateCommand((ushort) AdvancedCommand.CommandId.FileManagementRequest,
+                var result = _commandFactory.CreateCommand(AdvancedCommand.CommandId.FileManagementRequest,
                         downloadCommand.ToBytes(), 0)
                     .ToResult("Invalid command");
                 if (result.IsFailure)
@@ -116,12 +116,12 @@ namespace UI.Core.Communication.ConnectionManagers
                     Log.DebugFormat("Reading chunk: {0}", i);
 
                     var downloadChunkResult = await AdvancedReadInternal(result.Value,
-                            (ushort) AdvancedCommand.ResponseId.FileDataPacket, cancellationToken)
+                            AdvancedCommand.ResponseId.FileDataPacket, cancellationToken)
                         .OnSuccess(response => new FileDownloadChunkParser(response).GetValue()).ConfigureAwait(false);
 
                     if (downloadChunkResult.IsSuccess)
                     {
-                        downloadRequest.AddChunck(downloadChunkResult.Value);
+                        downloadRequest.AddChunk(downloadChunkResult.Value);
                     }
                 }
 
@@ -139,7 +139,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
             try
             {
-                return await _commandFactory.CreateCommand((ushort) AdvancedCommand.CommandId.GetDownloadFile,
+                return await _commandFactory.CreateCommand(AdvancedCommand.CommandId.GetDownloadFile,
                         new byte[] {(byte) (isSuccess ? 0x00 : 0x03)}, 0)
                     .ToTaskResult("Invalid command")
                     .OnSuccess(command => Link.WriteAsync(command, cancellationToken))
@@ -162,7 +162,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     new FileManagementParameter(FileManagementRequestParameter.RequestingPath,
                         FileManagementParameterValue<string>.Create(path)));
 
-                var result = _commandFactory.CreateCommand((ushort) AdvancedCommand.CommandId.FileManagementRequest,
+                var result = _commandFactory.CreateCommand(AdvancedCommand.CommandId.FileManagementRequest,
                         deleteCommand.ToBytes(), 0)
                     .ToResult("Invalid command");
 
@@ -172,7 +172,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 }
 
                 var deleteResult = await Link.WriteAsync(result.Value, cancellationToken).OnSuccess(() => AdvancedReadInternal(result.Value,
-                        (ushort) AdvancedCommand.ResponseId.FileManagementRequestResponse, cancellationToken))
+                        AdvancedCommand.ResponseId.FileManagementRequestResponse, cancellationToken))
                     .ConfigureAwait(false);
 
                 return deleteResult.IsFailure ? deleteResult : new FileDeleteAckParser(deleteResult.Value).GetValue();

@@ -33,7 +33,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     return deleteCommand;
 
                 Log.Info("Parsing ACK to delete request");
-                var result = await Link.WriteAsync((ICommand)deleteCommand.Value, cancellationToken)
+                var result = await Link.WriteAsync(deleteCommand.Value, cancellationToken)
                     .OnSuccess(() => AdvancedReadInternal(deleteCommand.Value, cancellationToken))
                     .OnSuccess(response =>
                     {
@@ -42,7 +42,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     .ConfigureAwait(false);
 
                 if (result.IsFailure)
-                    return (Result)result;
+                    return result;
 
                 return Result.Ok();
             }
@@ -64,7 +64,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 Buffer.BlockCopy(EndianBitConverter.GetBytes(missingChunk), 0, args, 1, 4);
                 return await _commandFactory.CreateCommand(Enums.AdvancedCommand.CommandId.FileRepeat, args, 30000)
                                             .ToTaskResult("Invalid command")
-                                            .OnSuccess(command => Link.WriteAsync((ICommand)command, cancellationToken)
+                                            .OnSuccess(command => Link.WriteAsync(command, cancellationToken)
                                                 .OnSuccess(() => AdvancedReadInternal(command, Enums.AdvancedCommand.ResponseId.FileData, cancellationToken)
                                                     .OnSuccess(response => new FileDownloadChunkParser(response).GetValue())))
                                             .ConfigureAwait(false);

@@ -9,6 +9,7 @@ using KeywordCommands = UI.Core.Communication.Commands.KeywordCommands;
 using SerialPortWrapper;
 using UI.Core.Device;
 using log4net;
+using UI.Core.Helpers;
 
 namespace UI.Core.Communication.ConnectionManagers
 {
@@ -36,14 +37,12 @@ namespace UI.Core.Communication.ConnectionManagers
 
                 var result = await GetKeywordStatusInternal(cancellationToken).ConfigureAwait(false);
 
-                var unLockResult = result;
-
                 if (disableLog)
                     await Link.WriteAsync(EnableLogCommand.Default, cancellationToken)
                         .OnSuccess(() => Link.ReadAsync(cancellationToken))
                         .ConfigureAwait(false);
 
-                return unLockResult;
+                return result;
             }
             finally
             {
@@ -57,14 +56,12 @@ namespace UI.Core.Communication.ConnectionManagers
 
             try
             {
-                var result = await Link.WriteAsync(KeywordCommands.RemoveKeywordCommand.Default, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken)
+                return await Link.WriteAsync(KeywordCommands.RemoveKeywordCommand.Default, cancellationToken)
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken)
                         .ToResult("Failed to get keyword status"))
                     .OnSuccess(response => GetKeywordInfo(response))
                     .ToResult("Failed to get response")
                     .ConfigureAwait(false);
-
-                return result;
             }
             finally
             {
@@ -92,7 +89,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
                 var unlockCodeCommand = KeywordCommands.GetKeywordUnlockCommand.Default;
                 var result = await Link.WriteAsync(unlockCodeCommand, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken)
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken)
                         .ToResult("Failed to get unlock code"))
                     .ConfigureAwait(false);
 

@@ -10,6 +10,7 @@ using UI.Core.Communication.Interfaces;
 
 using log4net;
 using SerialPortWrapper;
+using UI.Core.Helpers;
 
 #endregion
 
@@ -24,7 +25,7 @@ namespace UI.Core.Communication.ConnectionManagers {
             Result<DeviceInfo> result = await Link.OpenAsync(target, cancellationToken)
                 .OnSuccess(() => Link.WriteAsync(DisableLogCommand.Default, cancellationToken))
                 .OnSuccess(() =>
-                    ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, (byte[])null), Timeout, "Log disable timeout", cancellationToken)
+                    ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, null), Timeout, "Log disable timeout", cancellationToken)
                         .ToResult("Not connected", Log))
                 .OnSuccess(_ => GetDeviceInfoInternal(cancellationToken))
                 .ConfigureAwait(false);
@@ -44,13 +45,8 @@ namespace UI.Core.Communication.ConnectionManagers {
         public async Task<Result> Disconnect(CancellationToken cancellationToken = default) {
             await _semaphore.WaitAsync().ConfigureAwait(false);
             try {
-
-#pragma warning disable 4014
-                var disconnect = Link.WriteAsync(DisconnectCommand.Default, cancellationToken)
+                return await Link.WriteAsync(DisconnectCommand.Default, cancellationToken)
                     .OnBoth(_ => Link.Close()).ConfigureAwait(false);
-#pragma warning restore 4014
-
-                return await disconnect;
             }
             finally {
                 _semaphore.Release();
@@ -89,17 +85,16 @@ namespace UI.Core.Communication.ConnectionManagers {
             await _semaphore.WaitAsync();
             try {
                 foreach (SetParametersCommand command in GetSubCommands(propertyEntries)) {
-                    var writeCommand = command;
-                    Result written = await Link.WriteAsync(writeCommand, cancellationToken)
-                        .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Failed to get response", cancellationToken).ToResult("Failed to get response"))
-                        .OnSuccess(result => ParseSetPropertiesResponse(writeCommand, result))
+                    Result written = await Link.WriteAsync(command, cancellationToken)
+                        .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Failed to get response", cancellationToken).ToResult("Failed to get response"))
+                        .OnSuccess(result => ParseSetPropertiesResponse(command, result))
                         .ConfigureAwait(false);
                     if (written.IsFailure) {
                         return written;
                     }
                 }
                 return await Link.WriteAsync(FinishParameterSetCommand.Default, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Parameter write failed", cancellationToken).ToResult("Parameter write failed")).ConfigureAwait(false);
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout<Response>(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Parameter write failed", cancellationToken).ToResult("Parameter write failed")).ConfigureAwait(false);
             }
             finally {
                 _semaphore.Release();

@@ -47,18 +47,18 @@ namespace UI.Core.Communication.ConnectionManagers
 				Messenger.Instance.Send<TransmissionEventArgs>(new TransmissionEventArgs(TransmissionState.Open, 0));
 				long totalRecordCount = 0;
 
-				var reacordCountResult = await _commandFactory.CreateCommand(AdvancedCommand.CommandId.GetReacordCount)
+				var recordCountResult = await _commandFactory.CreateCommand(AdvancedCommand.CommandId.GetReacordCount)
 					.ToTaskResult("Invalid command")
 					.OnSuccess(command => Link.WriteAsync(command, cancellationToken).OnSuccess(() => AdvancedReadInternal(command, cancellationToken)))
 					.ConfigureAwait(false);
 
-				if (reacordCountResult.IsFailure) 
+				if (recordCountResult.IsFailure) 
 				{
-					Log.ErrorFormat("Failed to read records. Error: {0}", reacordCountResult.Error);
-					return Result.Fail(reacordCountResult.Error);
+					Log.ErrorFormat("Failed to read records. Error: {0}", recordCountResult.Error);
+					return Result.Fail(recordCountResult.Error);
 				}
 
-				totalRecordCount = reacordCountResult.Value.PayloadLength >= 4 ? EndianBitConverter.ToUInt32(reacordCountResult.Value.PayloadBytes, 0) : 0;
+				totalRecordCount = recordCountResult.Value.PayloadLength >= 4 ? EndianBitConverter.ToUInt32(recordCountResult.Value.PayloadBytes, 0) : 0;
 				Log.DebugFormat("--> Total records available {0}", totalRecordCount);
 
 				if (totalRecordCount == 0) 

@@ -24,10 +24,10 @@ namespace UI.Core.Communication.ConnectionManagers
 
                 return await Link
                     .WriteAsync(resetToDefInstance, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed reset to default"))
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken).ToResult("Failed reset to default"))
                     .Ensure(response => string.Equals(response.Text, "<DEFAULT_CFG_END>\r", StringComparison.Ordinal), "Reset failed")
                     .OnSuccess(response => Link.WriteAsync(storeCfgInstance, cancellationToken))
-                    .OnSuccess(() => Link.ReadAsync(cancellationToken, new byte[] { 13 }).ToResult("Failed get responce"))
+                    .OnSuccess(() => Link.ReadAsync(cancellationToken, new[] { AsciiCharacter.CarriageReturn }).ToResult("Failed get responce"))
                     .OnSuccess(response => GetStoreConfigurationValue(response))
                     .Ensure(value => value == 1, "Save command failed")
                     .ConfigureAwait(false);
@@ -46,7 +46,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 var command = new UnlockCommand(code);
                 return await Link
                     .WriteAsync(command, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Timeout, failed get responce from reader"))
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken).ToResult("Timeout, failed get responce from reader"))
                     .OnSuccess(response => GetKeywordInfo(response))
                     .ToResult("Failed to get response")
                     .ConfigureAwait(false);

@@ -62,9 +62,6 @@ namespace UI.Core.Communication.ConnectionManagers
             }
         }
 
-        private Task<Result<AdvancedResponse>> AdvancedReadInternal(AdvancedCommand command, ushort expected, CancellationToken cancellationToken) =>
-            AdvancedReadInternal(command, (ResponseId)expected, cancellationToken);
-
         private Task<Result<AdvancedResponse>> AdvancedReadInternal(AdvancedCommand command, ResponseId expected, ResponseId alsoExpected, CancellationToken cancellationToken) =>
             AdvancedReadInternal(command, new[] { expected, alsoExpected }, cancellationToken);
     }

@@ -10,6 +10,7 @@ using UI.Core.Communication.Commands.KeywordCommands;
 using UI.Core.Communication.Commands.StoreConfiguration;
 using UI.Core.Communication.Interfaces;
 using UI.Core.Conventions;
+using UI.Core.Helpers;
 
 namespace UI.Core.Communication.ConnectionManagers
 {
@@ -25,7 +26,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 foreach (var command in chunks)
                 {
                     var result = await Link.WriteAsync(command, cancellationToken)
-                       .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed to get response"))
+                       .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken).ToResult("Failed to get response"))
                        .OnSuccess(response => GetParameterCount(response))
                        .Ensure(paramCount => paramCount == command.ParameterCount, "SETPARAM_RESULT does not match")
                        .ConfigureAwait(false);
@@ -34,7 +35,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 }
 
                 return await Link.WriteAsync(new StoreConfigurationCommand(), cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed to get response"))
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken).ToResult("Failed to get response"))
                     .OnSuccess(response => GetStoreConfigurationValue(response))
                     .Ensure(value => value == 1, "Save command failed")
                     .ConfigureAwait(false);
@@ -54,7 +55,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     var command = new SimPinOperationCommand(operationCode, currentPin, newPin);
                     return await Link.WriteAsync(command, cancellationToken)
                         .OnSuccess(() => ResultTimeoutExtension
-                            .ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed set simpin"))
+                            .ExecuteWithTimeout(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken).ToResult("Failed set simpin"))
                         .OnSuccess(response => GetSimOperationInfo(response))
                         .ToResult("Failed to get response")
                         .ConfigureAwait(false);     
@@ -74,7 +75,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 var command = new SetKeywordCommand(keyword, keywordRepeat);
                 return await Link.WriteAsync(command, cancellationToken)
                     .OnSuccess(() => ResultTimeoutExtension
-                        .ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed to set keyword"))
+                        .ExecuteWithTimeout(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken).ToResult("Failed to set keyword"))
                     .OnSuccess(response => GetKeywordInfo(response))
                     .ToResult("Failed to get response")
                     .ConfigureAwait(false);
@@ -92,7 +93,7 @@ namespace UI.Core.Communication.ConnectionManagers
             {
                 var command = new EnterKeywordCommand(keyword);
                 return await Link.WriteAsync(command, cancellationToken)
-                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 13 }), Timeout, "Timeout", cancellationToken).ToResult("Failed enter keyword"))
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken).ToResult("Failed enter keyword"))
                     .OnSuccess(response => GetKeywordInfo(response))
                     .ToResult("Failed to get response")
                     .ConfigureAwait(false);

@@ -295,7 +295,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
                 responses.ForEach(response =>
                 {
-                    foreach (ResponseValue val in of.getResponseId(-1, id, response.Data, 0))
+                    foreach (ResponseValue val in AmdPageResponse.GetResponseValues(-1, id, response.Data, 0))
                     {
                         list.Add(val);
                     }
@@ -328,11 +328,11 @@ namespace UI.Core.Communication.ConnectionManagers
             }
 
             await TaskEx.Delay(100, cancellationToken);
-            Result respons = await WriteProperties(propertyEntries, cancellationToken);
+            Result writePropertiesResult = await WriteProperties(propertyEntries, cancellationToken);
 
-            if (respons.IsFailure)
+            if (writePropertiesResult.IsFailure)
             {
-                return Result.Failure(respons.Error);
+                return Result.Failure(writePropertiesResult.Error);
             }
 
             await TaskEx.Delay(100, cancellationToken);
@@ -497,7 +497,7 @@ namespace UI.Core.Communication.ConnectionManagers
         private Task<Result<KeywordInfo>> GetKeywordStatusInternal(CancellationToken cancellationToken) => Link
             .WriteAsync(GetKeywordStatusCommand.Default, cancellationToken)
             .OnSuccess(() => ResultTimeoutExtension
-                .ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 0x0D }), Timeout, "Timeout", cancellationToken)
+                .ExecuteWithTimeout(token => Link.ReadAsync(token, new[] { AsciiCharacter.CarriageReturn }), Timeout, "Timeout", cancellationToken)
                 .ToResult("Failed to get keyword status"))
             .OnSuccess(response => GetKeywordInfo(response))
             .ToResult("Failed to get response");
@@ -633,13 +633,13 @@ namespace UI.Core.Communication.ConnectionManagers
             {
             }
 
-            Result<List<ResponseValue>> readKeywordResult = await ReadConfiguration(cancellationToken);
+            Result<List<ResponseValue>> readConfigurationResult = await ReadConfiguration(cancellationToken);
 
             using (File.Create(fileInfo.FullName))
             {
             }
 
-            return readKeywordResult.IsFailure ? Result.Failure(readKeywordResult.Error) : await DownloadRecords(imei, fileInfo, cancellationToken);
+            return readConfigurationResult.IsFailure ? Result.Failure(readConfigurationResult.Error) : await DownloadRecords(imei, fileInfo, cancellationToken);
         }
 
         public Task<Result<List<ResponseValue>>> GetInternalDeviceStatus(CancellationToken cancellationToken) =>
@@ -677,7 +677,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     readResult.Value.Value!.Decode(AdvancedAssembly.StatusResponse.Values).ToList();
         }
 
-        public async Task<Result<byte[]>> GetSenorsIds(SensorType sensorType, CancellationToken cancellationToken)
+        public async Task<Result<byte[]>> GetSensorIds(SensorType sensorType, CancellationToken cancellationToken)
         {
             if (!Link.Connected)
             {
@@ -753,19 +753,19 @@ namespace UI.Core.Communication.ConnectionManagers
 
         private async Task<Result<AdvancedResponse>> ExecuteAdvancedCommandWithResponse(AdvancedCommand.CommandId commandId, byte[] payloadBytes, CancellationToken cancellationToken)
         {
-            Result<Commands.AdvancedCommands.AdvancedCommand> proto2 = await _commandFactory.ExecuteDefaultCommand(commandId, payloadBytes, cancellationToken);
+            Result<Commands.AdvancedCommands.AdvancedCommand> command = await _commandFactory.ExecuteDefaultCommand(commandId, payloadBytes, cancellationToken);
 
-            if (proto2.IsFailure)
+            if (command.IsFailure)
             {
-                return Result.Failure<AdvancedResponse>(proto2.Error);
+                return Result.Failure<AdvancedResponse>(command.Error);
             }
 
-            bool ok = proto2.Value.EncodedCommandCrcCorrect;
-            bool newId = proto2.Value.HeaderResponseIdCorrect;
+            bool crcCorrect = command.Value.EncodedCommandCrcCorrect;
+            bool headerIdCorrect = command.Value.HeaderResponseIdCorrect;
 
             Log.Debug("Start Full read communication cycle");
 
-            Result<AdvancedResponse> fullReadResult = await Link.WriteAsync(proto2.Value, cancellationToken).OnSuccess(() => AdvancedReadInternal(proto2.Value, cancellationToken));
+            Result<AdvancedResponse> fullReadResult = await Link.WriteAsync(command.Value, cancellationToken).OnSuccess(() => AdvancedReadInternal(command.Value, cancellationToken));
 
             if (fullReadResult.IsFailure)
             {
@@ -777,12 +777,12 @@ namespace UI.Core.Communication.ConnectionManagers
                 return Result.Failure<AdvancedResponse>("Response is NOT a response to command");
             }
 
-            if (!newId && ((proto2.Value.Command[0] != 0x12 || (fullReadResult.Value.ProtocolId != 0x12 && fullReadResult.Value.ProtocolId != 0x14)) && proto2.Value.Command[0] != fullReadResult.Value.ProtocolId))
+            if (!headerIdCorrect && ((command.Value.Command[0] != 0x12 || (fullReadResult.Value.ProtocolId != 0x12 && fullReadResult.Value.ProtocolId != 0x14)) && command.Value.Command[0] != fullReadResult.Value.ProtocolId))
             {
                 return Result.Failure<AdvancedResponse>("Response is NOT a response to command");
             }
 
-            if (!ok && fullReadResult.Value.Response.Id != AdvancedCommand.ResponseId.InvalidCrcError)
+            if (!crcCorrect && fullReadResult.Value.Response.Id != AdvancedCommand.ResponseId.InvalidCrcError)
             {
                 return Result.Failure<AdvancedResponse>("No invalid crc response received");
             }
@@ -793,16 +793,16 @@ namespace UI.Core.Communication.ConnectionManagers
 
         private async Task<Result> ExecuteAdvancedCommandWithoutReading(AdvancedCommand.CommandId commandId, byte[] payloadBytes, CancellationToken cancellationToken)
         {
-            Result<Commands.AdvancedCommands.AdvancedCommand> proto2 = await _commandFactory.ExecuteDefaultCommand(commandId, payloadBytes, cancellationToken);
+            Result<Commands.AdvancedCommands.AdvancedCommand> command = await _commandFactory.ExecuteDefaultCommand(commandId, payloadBytes, cancellationToken);
 
-            if (proto2.IsFailure)
+            if (command.IsFailure)
             {
-                return Result.Failure(proto2.Error);
+                return Result.Failure(command.Error);
             }
 
             Log.Debug("Start write command communication cycle");
 
-            Result<Empty> writeResult = await Link.WriteAsync(proto2.Value, cancellationToken).Snd(default(Empty));
+            Result<Empty> writeResult = await Link.WriteAsync(command.Value, cancellationToken).Snd(default(Empty));
 
             if (writeResult.IsFailure)
             {

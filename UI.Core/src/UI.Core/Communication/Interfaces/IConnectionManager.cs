@@ -65,7 +65,7 @@ namespace UI.Core.Communication.Interfaces
 
         Task<Result<List<ResponseValue>>> GetLvcanDeviceStatus(CancellationToken cancellationToken);
 
-        Task<Result<byte[]>> GetSenorsIds(SensorType sensorType, CancellationToken cancellationToken);
+        Task<Result<byte[]>> GetSensorIds(SensorType sensorType, CancellationToken cancellationToken);
 
         Task<Result> FormatMicroSd(CancellationToken cancellationToken);
 

@@ -11,21 +11,21 @@ using UI.Core.EventMessenger;
 
 namespace UI.Core.DiscoveringServices.Serial
 {
-    public sealed class SerialPortDiscoveringServiceBase : DiscoveringServiceBase
+    public sealed class SerialPortDiscoveringService : DiscoveringServiceBase
     {
         private const string DefaultClassGuid = "{4d36e978-e325-11ce-bfc1-08002be10318}";
 
-        private static SerialPortDiscoveringServiceBase _default;
+        private static SerialPortDiscoveringService _default;
 
-        private SerialPortDiscoveringServiceBase()
+        private SerialPortDiscoveringService()
             : base(ConnectionType.Serial)
         {
             _searchPatterns = SearchPatterns.Create();
         }
 
-        public static SerialPortDiscoveringServiceBase Default
+        public static SerialPortDiscoveringService Default
         {
-            get { return _default ?? (_default = new SerialPortDiscoveringServiceBase()); }
+            get { return _default ?? (_default = new SerialPortDiscoveringService()); }
         }
 
         private readonly List<string> _searchPatterns;

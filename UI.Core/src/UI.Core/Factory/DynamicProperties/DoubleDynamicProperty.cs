@@ -2,8 +2,8 @@ namespace UI.Core.Factory.DynamicProperties
 {
     public class DoubleDynamicProperty : NumericDynamicPropertyBase<double>
     {
-        public DoubleDynamicProperty(double value, double increament = 1, double minValue = double.MinValue, double maxValue = double.MaxValue)
-            : base(value, increament, minValue, maxValue)
+        public DoubleDynamicProperty(double value, double increment = 1, double minValue = double.MinValue, double maxValue = double.MaxValue)
+            : base(value, increment, minValue, maxValue)
         {
         }
     }

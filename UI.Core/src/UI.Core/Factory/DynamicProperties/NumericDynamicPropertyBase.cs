@@ -8,9 +8,9 @@ namespace UI.Core.Factory.DynamicProperties
         private T _minValue;
         private T _maxValue;
 
-        protected NumericDynamicPropertyBase(T value, T increament, T minValue, T maxValue)
+        protected NumericDynamicPropertyBase(T value, T increment, T minValue, T maxValue)
         {
-            Increment = increament;
+            Increment = increment;
             _minValue = minValue;
             _maxValue = maxValue;
             Value = value;

@@ -14,8 +14,6 @@ namespace UI.Core.Communication.Commands.AdvancedCommands
 
         public Maybe<AdvancedCommand> CreateCommand(CommandId commandId, byte[] payload) => CreateCommand(commandId, payload, 0);
 
-        public Maybe<AdvancedCommand> CreateCommand(ushort commandId, byte[] payload, int timeout) => CreateCommand((CommandId)commandId, payload, timeout);
-
         public Maybe<AdvancedCommand> CreateCommand(CommandId commandId, byte[] payload, int timeout) =>
             payload != null && payload.Length > ushort.MaxValue ? default(Maybe<AdvancedCommand>) : new AdvancedCommand(commandId, payload, timeout);
 

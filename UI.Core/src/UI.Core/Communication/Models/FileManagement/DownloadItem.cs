@@ -26,6 +26,6 @@ namespace UI.Core.Communication.Models.FileManagement
             _chunks.Count == ExpectedChunkCount && _chunks.Keys.All(n => n >= 1 && n <= ExpectedChunkCount) &&
             FileBytes is var bytes && bytes.Length == _fileSize && AdvancedCommand.Crc16(bytes, 0, bytes.Length) == _crc;
 
-        public void AddChunck(DownloadChunk chunk) => _chunks[chunk.Number] = chunk.Data;
+        public void AddChunk(DownloadChunk chunk) => _chunks[chunk.Number] = chunk.Data;
     }
 }

@@ -10,8 +10,8 @@ namespace UI.Core.Communication.Responses.AdvancedResponses
     // Error answers: InvalidCrcError (the device got a bad CRC), Error (payload = ASCII reason); a count answer's payload starts with the count [2: BE].
     public static class AdvancedResponseExtensions
     {
-        // The first commit reads Id as a property (ConnectionManager: ackResponse.Id == ResponseId.NoResponse), which a
-        // classic this-extension method can't give to 001's Response, so this one member stands in an extension block.
+        // Callers read Id as a property (ackResponse.Id == ResponseId.NoResponse), which a classic this-extension method
+        // can't add to SerialPortWrapper.Response, so this one member is in an extension block.
         extension(Response response)
         {
             public ResponseId Id => response?.Data == null || response.Data.Length < 12 ? ResponseId.NoResponse : (ResponseId)response.RealId;

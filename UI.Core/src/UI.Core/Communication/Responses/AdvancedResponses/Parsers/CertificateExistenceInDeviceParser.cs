@@ -4,11 +4,11 @@ using Jalterex.Functional;
 namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
 {
     // Certificate request answer: the certificate's path on the device, ASCII; empty when the device holds none.
-    public sealed class CertificateExistanceInDeviceParser
+    public sealed class CertificateExistenceInDeviceParser
     {
         private readonly AdvancedResponse _response;
 
-        public CertificateExistanceInDeviceParser(AdvancedResponse response) => _response = response;
+        public CertificateExistenceInDeviceParser(AdvancedResponse response) => _response = response;
 
         public Result<string> GetValue() => Result.Ok(Encoding.ASCII.GetString(_response.PayloadBytes).TrimEnd('\0'));
     }
